@@ -118,6 +118,40 @@ namespace Galdevia.MCM.Console
 			base.Dispose( disposing );
 		}
 
+		/// <summary>
+		/// Under Mono the service controller takes the name and then throws from Close, which it
+		/// does not implement; the name stands all the same.
+		/// </summary>
+		private static void SetServiceName(ServiceController controller, string name)
+		{
+			try
+			{
+				controller.ServiceName = name;
+			}
+			catch (NotImplementedException)
+			{
+			}
+		}
+
+		/// <summary>
+		/// The MCM service's status; one that cannot be read matches no status, as a service
+		/// that does not answer.
+		/// </summary>
+		private ServiceControllerStatus MCMServiceStatus
+		{
+			get
+			{
+				try
+				{
+					return mcmServiceController.Status;
+				}
+				catch (Exception)
+				{
+					return 0;
+				}
+			}
+		}
+
 		#region Windows Form Designer generated code
 		/// <summary>
 		/// Required method for Designer support - do not modify
@@ -545,11 +579,11 @@ namespace Galdevia.MCM.Console
             // 
             // mcmServiceController
             // 
-            this.mcmServiceController.ServiceName = "MCM";
+            SetServiceName(this.mcmServiceController, "MCM");
             // 
             // lcsServiceController
             // 
-            this.lcsServiceController.ServiceName = "RtcSrv";
+            SetServiceName(this.lcsServiceController, "RtcSrv");
             // 
             // timer1
             // 
@@ -1339,11 +1373,9 @@ namespace Galdevia.MCM.Console
             {
                 try
                 {
-                    // The config file is taken to sit next to the running executable. Its path is
-                    // built by replacing the module file name in the full path with "MCM.ini".
-                    ProcessModule currentMCMConsole = Process.GetCurrentProcess().MainModule;
+                    // The config file sits beside the running programs.
                     // Overwrites the live config file with no copy of the old one kept.
-                    File.Copy(openFileDialog1.FileName, currentMCMConsole.FileName.Replace(currentMCMConsole.ModuleName, "MCM.ini"), true);
+                    File.Copy(openFileDialog1.FileName, Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "MCM.ini"), true);
                     ConfigurationData restoreconfig = new ConfigurationData();
                     restoreconfig.ReadConfigFile();
                     // Despite its name, this flag is set only after a successful copy and reload.
@@ -1654,7 +1686,7 @@ namespace Galdevia.MCM.Console
 
             // The SIP server tiles query shared data only while the service runs and the topology
             // is not Direct. Errors here are swallowed so one bad read does not stop the refresh.
-            if (mcmServiceController.Status == ServiceControllerStatus.Running && !ConfigurationData.enableDirect)
+            if (MCMServiceStatus == ServiceControllerStatus.Running && !ConfigurationData.enableDirect)
             {
                 try
                 {
@@ -1766,7 +1798,8 @@ namespace Galdevia.MCM.Console
             }
             else
             {
-                if (mcmServiceController.Status == ServiceControllerStatus.Stopped || mcmServiceController.Status == ServiceControllerStatus.StopPending || mcmServiceController.Status == ServiceControllerStatus.StartPending)
+                ServiceControllerStatus mcmStatus = MCMServiceStatus;
+                if (mcmStatus == ServiceControllerStatus.Stopped || mcmStatus == ServiceControllerStatus.StopPending || mcmStatus == ServiceControllerStatus.StartPending)
                 {
                     if (!ConfigurationData.enableDirect)
                     {
@@ -1851,10 +1884,9 @@ namespace Galdevia.MCM.Console
             {
                 try
                 {
-                    ProcessModule currentMCMConsole = Process.GetCurrentProcess().MainModule;
-                    // Copies the config file that sits beside the executable. The chosen target
-                    // file is overwritten if it exists.
-                    System.IO.File.Copy(currentMCMConsole.FileName.Replace(currentMCMConsole.ModuleName, "MCM.ini"), saveFileDialog1.FileName, true);
+                    // Copies the config file that sits beside the running programs. The chosen
+                    // target file is overwritten if it exists.
+                    System.IO.File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "MCM.ini"), saveFileDialog1.FileName, true);
                     System.Windows.Forms.MessageBox.Show("Data Backup Completed!            ", "Data BackUp", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
                 catch (Exception)

@@ -35,3 +35,18 @@ namespace Galdevia.MCM.Shared {
         public UInt16 AceSize;
     }
 }
+
+namespace Galdevia.MCM.Shared {
+    /// <summary>
+    /// ACE types and flags, with WinNT.h's values.
+    /// </summary>
+    public enum AceType : byte {
+        ACCESS_ALLOWED_ACE_TYPE = 0,
+    }
+
+    [Flags]
+    public enum AceFlags : byte {
+        OBJECT_INHERIT_ACE = 1,
+        CONTAINER_INHERIT_ACE = 2,
+    }
+}

@@ -54,10 +54,8 @@ namespace Galdevia.MCM.Shared
             MCMSyslog = mcmSyslog;
             MCMEventLog = mcmEventLog;
             exchangeData = _exchangeData;
-            ProcessModule module = Process.GetCurrentProcess().MainModule;
-            // The cache file sits next to the executable: the module's own name in its path is
-            // replaced by ADCache.db.
-            _fileName = module.FileName.Replace(module.ModuleName, "ADCache.db");
+            // The cache file sits beside the running programs.
+            _fileName = Path.Combine(Path.GetDirectoryName(typeof(ADCache).Assembly.Location), "ADCache.db");
             renewTimer = new System.Timers.Timer();
             renewTimer.Elapsed += new ElapsedEventHandler(renewTimeout);
             // The timer fires once; renewTimeout re-arms it for the next day.

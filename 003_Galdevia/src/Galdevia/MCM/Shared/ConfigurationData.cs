@@ -13,7 +13,7 @@ using System.DirectoryServices;
 namespace Galdevia.MCM.Shared
 {
     /// <summary>
-    /// Static settings mirror MCM.ini next to the running executable; every instance reads and
+    /// Static settings mirror MCM.ini beside the running programs; every instance reads and
     /// writes the same shared fields, so the last ReadConfigFile wins for the whole process.
     /// </summary>
     public class ConfigurationData
@@ -173,6 +173,25 @@ namespace Galdevia.MCM.Shared
         const string VoIPtable_str = "VoIP_replace";
         const string RCCtable_str = "RCC_replace";
 
+        public enum Transport
+        {
+            TCP = 0,
+            TLS = 1,
+        }
+
+        public enum SPSMODE
+        {
+            MCMONLY = 0,
+            MIXMODE = 1,
+            SPSONLY = 2,
+        }
+
+        public enum MESSAGETYPE
+        {
+            INVITE = 0,
+            REGISTRATION = 1,
+        }
+
         public enum CLIDFormat
         {
             FIRST_LAST = 0,             // First Name, last Name
@@ -191,10 +210,7 @@ namespace Galdevia.MCM.Shared
         // Read configuration file and setup local variables.
         public void ReadConfigFile()
         {
-            ProcessModule MainModule = Process.GetCurrentProcess().MainModule;
-            // Replaces every occurrence of the module name in the full path, so a folder that
-            // repeats the executable name would also be rewritten.
-            string strPath = MainModule.FileName.Replace(MainModule.ModuleName, "MCM.ini");
+            string strPath = Path.Combine(Path.GetDirectoryName(typeof(ConfigurationData).Assembly.Location), "MCM.ini");
             string strLine;
             int equalsign;
             string strToken = null;
@@ -532,8 +548,7 @@ namespace Galdevia.MCM.Shared
 
         public void WriteConfigFile()
         {
-            ProcessModule MainModule = Process.GetCurrentProcess().MainModule;
-            string strPath = MainModule.FileName.Replace(MainModule.ModuleName, "MCM.ini");
+            string strPath = Path.Combine(Path.GetDirectoryName(typeof(ConfigurationData).Assembly.Location), "MCM.ini");
             StreamWriter sw = null;
             string strMediationParam = "";
 

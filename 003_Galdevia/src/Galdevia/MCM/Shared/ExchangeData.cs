@@ -39,8 +39,7 @@ namespace Galdevia.MCM.Shared
 			_readOnly = readOnly;
 			MCMSyslog = mcmSyslog;
 
-			ProcessModule thisModule = Process.GetCurrentProcess().MainModule;
-			_fileName = thisModule.FileName.Replace(thisModule.ModuleName, "mcm.dat");
+			_fileName = Path.Combine(Path.GetDirectoryName(typeof(ExchangeData).Assembly.Location), "mcm.dat");
 
 			if (_readOnly)
 			{

@@ -92,10 +92,8 @@ namespace Galdevia.MCM.Shared
 		{
 			try
 			{
-				ProcessModule thisModule = Process.GetCurrentProcess().MainModule;
-				// The file sits beside the running executable; Replace swaps the first occurrence
-				// of the module name in the path.
-				TrafficFileName = thisModule.FileName.Replace(thisModule.ModuleName, "Traffic.xml");
+				// The file sits beside the running programs.
+				TrafficFileName = Path.Combine(Path.GetDirectoryName(typeof(Traffic).Assembly.Location), "Traffic.xml");
 				_sipData = new DataTable("hourData");
 				DataColumn column;
 				Type stype = System.Type.GetType("System.DateTime");
