@@ -9,11 +9,6 @@ namespace Galdevia.Tests
 {
 	public class ConsoleTests
 	{
-		private static string[] WrittenIni()
-		{
-			return File.ReadAllLines(TestFiles.PathOf("MCM.ini"));
-		}
-
 		[Fact]
 		public void TheLogFormWritesTheLogSection()
 		{
@@ -26,7 +21,7 @@ namespace Galdevia.Tests
 			form.textBoxFilter.Text = "1234";
 			form.SaveSettings();
 
-			string[] written = WrittenIni();
+			string[] written = TestFiles.WrittenIni();
 			Assert.Contains("logLevel=1", written);
 			Assert.Contains("logSize=8", written);
 			Assert.Contains("dnFilter=1234", written);
@@ -54,7 +49,7 @@ namespace Galdevia.Tests
 			Assert.Null(form.ValidateFields());
 			form.SaveSettings();
 
-			string[] written = WrittenIni();
+			string[] written = TestFiles.WrittenIni();
 			Assert.Contains("enableSRS=False", written);
 			Assert.Contains("enableSPS=True", written);
 			Assert.Contains("spsMode=2", written);

@@ -28,7 +28,7 @@ namespace Galdevia.Tests
 			Assert.Equal(3, ConfigurationData.LogLevel);
 
 			configurationData.WriteConfigFile();
-			string[] written = File.ReadAllLines(TestFiles.PathOf("MCM.ini"));
+			string[] written = TestFiles.WrittenIni();
 			Assert.Contains("secondaryNRS=127.0.0.2", written);
 			Assert.Contains("regPort=5070", written);
 			Assert.Contains("VoIP_replace=<+1><00>", written);
@@ -43,7 +43,7 @@ namespace Galdevia.Tests
 			ConfigurationData.regPort = "5060";
 			new ConfigurationData().ReadConfigFile();
 
-			string[] written = File.ReadAllLines(TestFiles.PathOf("MCM.ini"));
+			string[] written = TestFiles.WrittenIni();
 			Assert.Equal("[MCM Configuration]", written[0]);
 			Assert.Contains("regPort=5060", written);
 			Assert.Contains("[MCM Log]", written);

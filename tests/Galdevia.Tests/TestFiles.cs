@@ -39,6 +39,11 @@ namespace Galdevia.Tests
 			File.WriteAllText(PathOf("MCM.ini"), "[MCM Configuration]\n" + string.Join("\n", lines) + "\n\n[MCM Log]\nlogLevel=3\nlogSize=16\ndnFilter=\n");
 		}
 
+		public static string[] WrittenIni()
+		{
+			return File.ReadAllLines(PathOf("MCM.ini"));
+		}
+
 		public static void Delete(params string[] names)
 		{
 			foreach (string name in names)
