@@ -88,7 +88,8 @@ namespace Galdevia.MCM.Console
 			}
 			foreach (DictionaryEntry entry in record)
 			{
-				if (Array.IndexOf(INDEXED_FIELDS, entry.Key) == -1)
+				// The header's trailing separator makes an empty last column
+				if (Array.IndexOf(INDEXED_FIELDS, entry.Key) == -1 && ((string)entry.Key).Length != 0)
 				{
 					text.Append(entry.Key).Append(": ").Append(entry.Value).Append("\r\n");
 				}

@@ -106,7 +106,6 @@ namespace Galdevia.MCM.Console
 
 			Button buttonOK = new Button();
 			buttonOK.Text = "OK";
-			buttonOK.DialogResult = DialogResult.OK;
 			buttonOK.Location = new Point(268, 416);
 			buttonOK.Click += new EventHandler(this.buttonOK_Click);
 			Button buttonCancel = new Button();
@@ -242,11 +241,11 @@ namespace Galdevia.MCM.Console
 			if (error != null)
 			{
 				// The dialog stays open until every field is right.
-				this.DialogResult = DialogResult.None;
 				MessageBox.Show(error, "Configuration", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return;
 			}
 			SaveSettings();
+			this.DialogResult = DialogResult.OK;
 			if (MainForm != null)
 			{
 				MainForm.UpdateMainForm();

@@ -107,6 +107,7 @@ namespace Galdevia.Tests
 			form.Query();
 			Assert.Contains("msRTCSIP-PrimaryUserAddress: sip:ann@example.test\r\n", form.textBoxResult.Text);
 			Assert.Contains("displayName: Ann Lee\r\n", form.textBoxResult.Text);
+			Assert.DoesNotContain("\n: ", form.textBoxResult.Text);
 
 			form.textBoxValue.Text = "+15550199";
 			form.Query();
