@@ -1375,7 +1375,7 @@ namespace Galdevia.MCM.Console
                 {
                     // The config file sits beside the running programs.
                     // Overwrites the live config file with no copy of the old one kept.
-                    File.Copy(openFileDialog1.FileName, Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "MCM.ini"), true);
+                    File.Copy(openFileDialog1.FileName, SharedUtils.FileBesidePrograms("MCM.ini"), true);
                     ConfigurationData restoreconfig = new ConfigurationData();
                     restoreconfig.ReadConfigFile();
                     // Despite its name, this flag is set only after a successful copy and reload.
@@ -1886,7 +1886,7 @@ namespace Galdevia.MCM.Console
                 {
                     // Copies the config file that sits beside the running programs. The chosen
                     // target file is overwritten if it exists.
-                    System.IO.File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "MCM.ini"), saveFileDialog1.FileName, true);
+                    System.IO.File.Copy(SharedUtils.FileBesidePrograms("MCM.ini"), saveFileDialog1.FileName, true);
                     System.Windows.Forms.MessageBox.Show("Data Backup Completed!            ", "Data BackUp", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
                 catch (Exception)

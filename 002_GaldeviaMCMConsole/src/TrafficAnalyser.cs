@@ -1,6 +1,7 @@
 using System.Data;
 using System.Drawing;
 using System.IO;
+using Galdevia.MCM.Shared;
 using System.Windows.Forms;
 
 namespace Galdevia.MCM.Console
@@ -39,7 +40,7 @@ namespace Galdevia.MCM.Console
 		/// </summary>
 		public void LoadTraffic()
 		{
-			string fileName = Path.Combine(Path.GetDirectoryName(typeof(TrafficAnalyser).Assembly.Location), "Traffic.xml");
+			string fileName = SharedUtils.FileBesidePrograms("Traffic.xml");
 			if (!File.Exists(fileName))
 			{
 				labelStatus.Text = "No traffic has been recorded yet.";

@@ -55,7 +55,7 @@ namespace Galdevia.MCM.Shared
             MCMEventLog = mcmEventLog;
             exchangeData = _exchangeData;
             // The cache file sits beside the running programs.
-            _fileName = Path.Combine(Path.GetDirectoryName(typeof(ADCache).Assembly.Location), "ADCache.db");
+            _fileName = SharedUtils.FileBesidePrograms("ADCache.db");
             renewTimer = new System.Timers.Timer();
             renewTimer.Elapsed += new ElapsedEventHandler(renewTimeout);
             // The timer fires once; renewTimeout re-arms it for the next day.

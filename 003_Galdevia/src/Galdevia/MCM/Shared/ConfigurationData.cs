@@ -210,7 +210,7 @@ namespace Galdevia.MCM.Shared
         // Read configuration file and setup local variables.
         public void ReadConfigFile()
         {
-            string strPath = Path.Combine(Path.GetDirectoryName(typeof(ConfigurationData).Assembly.Location), "MCM.ini");
+            string strPath = SharedUtils.FileBesidePrograms("MCM.ini");
             string strLine;
             int equalsign;
             string strToken = null;
@@ -548,7 +548,7 @@ namespace Galdevia.MCM.Shared
 
         public void WriteConfigFile()
         {
-            string strPath = Path.Combine(Path.GetDirectoryName(typeof(ConfigurationData).Assembly.Location), "MCM.ini");
+            string strPath = SharedUtils.FileBesidePrograms("MCM.ini");
             StreamWriter sw = null;
             string strMediationParam = "";
 

@@ -39,7 +39,7 @@ namespace Galdevia.MCM.Shared
 			_readOnly = readOnly;
 			MCMSyslog = mcmSyslog;
 
-			_fileName = Path.Combine(Path.GetDirectoryName(typeof(ExchangeData).Assembly.Location), "mcm.dat");
+			_fileName = SharedUtils.FileBesidePrograms("mcm.dat");
 
 			if (_readOnly)
 			{

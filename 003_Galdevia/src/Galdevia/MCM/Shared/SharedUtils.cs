@@ -28,6 +28,15 @@ namespace Galdevia.MCM.Shared
 		}
 
 		/// <summary>
+		/// The path of a file that sits beside the running programs (MCM.ini, mcm.dat, mcm.log,
+		/// ADCache.db, Traffic.xml)
+		/// </summary>
+		public static string FileBesidePrograms(string fileName)
+		{
+			return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(SharedUtils).Assembly.Location), fileName);
+		}
+
+		/// <summary>
 		/// A function to retrieve the client version of OCS we are running
 		/// </summary>
 		/// <returns>Currently, always returns OCS 2007 PROXY</returns>

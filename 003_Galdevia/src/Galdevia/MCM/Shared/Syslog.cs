@@ -17,7 +17,7 @@ namespace Galdevia.MCM.Shared
 
 		public static string FileName
 		{
-			get { return Path.Combine(Path.GetDirectoryName(typeof(Syslog).Assembly.Location), "mcm.log"); }
+			get { return SharedUtils.FileBesidePrograms("mcm.log"); }
 		}
 
 		public void Write(int level, string text)

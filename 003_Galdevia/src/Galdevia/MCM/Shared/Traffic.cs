@@ -93,7 +93,7 @@ namespace Galdevia.MCM.Shared
 			try
 			{
 				// The file sits beside the running programs.
-				TrafficFileName = Path.Combine(Path.GetDirectoryName(typeof(Traffic).Assembly.Location), "Traffic.xml");
+				TrafficFileName = SharedUtils.FileBesidePrograms("Traffic.xml");
 				_sipData = new DataTable("hourData");
 				DataColumn column;
 				Type stype = System.Type.GetType("System.DateTime");
