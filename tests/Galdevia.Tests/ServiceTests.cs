@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Galdevia.MCM.Service;
 using Galdevia.MCM.Shared;
 using Microsoft.Rtc.Sip;
@@ -153,11 +154,12 @@ namespace Galdevia.Tests
 			Request incoming = NewRequest("call-1");
 			imdb.AddIncomingEntry(incoming, "<sip:100@host>", "tel:+1555");
 			imdb.AddIncomingEntry(incoming, "<sip:999@host>", "tel:+1999");
-			imdb.UpdateIncomingEntryToHeader(incoming, "<sip:100@host>;tag=1");
+			// A display name may hold a comma; it stays within its own field.
+			imdb.UpdateIncomingEntryToHeader(incoming, "\"Doe, John\" <sip:100@host>;tag=1");
 			imdb.UpdateIncomingMediationEntry(incoming, "2", "1");
 			imdb.SetNegotiatedCodec(incoming, IMDB.Alaw);
 			Assert.Equal("I", imdb.GetCallType(incoming));
-			Assert.Equal("<sip:100@host>;tag=1", imdb.GetToHeaderContent(incoming));
+			Assert.Equal("\"Doe, John\" <sip:100@host>;tag=1", imdb.GetToHeaderContent(incoming));
 			Assert.Equal("tel:+1555", imdb.GetE164ClidHeaderContent(incoming));
 			Assert.Equal("2", imdb.GetSessionMediationPointer(incoming));
 			Assert.Equal("1", imdb.GetSessionMediationCounter(incoming));
@@ -190,10 +192,10 @@ namespace Galdevia.Tests
 		{
 			IMDB imdb = new IMDB(new ADMapper(null));
 			imdb.Clear();
-			imdb.AddIncomingEntry(NewRequest("fresh"), "<sip:100@host>", "tel:+1555");
+			imdb.AddIncomingEntry(NewRequest("fresh"), "\"Doe, John\" <sip:100@host>", "tel:+1555");
 			imdb.AddRedirectEndpoint("fresh", "sip:a@gw");
-			Hashtable calls = (Hashtable)typeof(IMDB).GetField("UnSyn_callIdTable", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			calls["stale"] = "I,<sip:200@host>," + (DateTime.Now.DayOfYear - 2) + ",tel:+1666,,,";
+			Hashtable calls = CallTable();
+			calls["stale"] = StaleEntry();
 			imdb.AddRedirectEndpoint("stale", "sip:b@gw");
 			Hashtable redirects = (Hashtable)typeof(IMDB).GetField("UnSyn_redirectTable", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 			((RedirectTableEntry)redirects["stale"]).creationDate = DateTime.Now.AddHours(-24);
@@ -205,6 +207,49 @@ namespace Galdevia.Tests
 			Assert.Equal("I", imdb.GetCallType(NewRequest("fresh")));
 			Assert.Equal("", imdb.GetNextRedirectEndPoint("stale"));
 			Assert.Equal("sip:a@gw", imdb.GetNextRedirectEndPoint("fresh"));
+		}
+
+		private static Hashtable CallTable()
+		{
+			return (Hashtable)typeof(IMDB).GetField("UnSyn_callIdTable", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		}
+
+		private static string StaleEntry()
+		{
+			return string.Join(IMDB.FIELD_SEPARATOR.ToString(), "I", "<sip:200@host>", DateTime.Now.DayOfYear - 2, "tel:+1666", "", "", "");
+		}
+
+		[Fact]
+		public void TheCallTableTakesCallsFromSeveralThreadsDuringTheAudit()
+		{
+			IMDB imdb = new IMDB(new ADMapper(null));
+			imdb.Clear();
+			for (int i = 0; i < 20000; i++)
+				CallTable()["stale-" + i] = StaleEntry();
+			Exception error = null;
+			// Two threads add the same calls, as for a retransmitted invite.
+			Thread[] threads = new Thread[2];
+			for (int t = 0; t < threads.Length; t++)
+			{
+				threads[t] = new Thread(() =>
+				{
+					try
+					{
+						for (int i = 0; i < 20000; i++)
+							imdb.AddIncomingEntry(NewRequest("call-" + i), "<sip:100@host>", "tel:+1555");
+					}
+					catch (Exception e)
+					{
+						error = e;
+					}
+				});
+				threads[t].Start();
+			}
+			imdb.Audit(null);
+			foreach (Thread thread in threads)
+				thread.Join();
+			Assert.Null(error);
+			Assert.Equal("20000", imdb.Count());
 		}
 
 		[Fact]
@@ -329,6 +374,7 @@ namespace Galdevia.Tests
 			Assert.Equal("tel:100;phone-context=dialstring", updater.Update("tel:100;phone-context=cdp.udp"));
 
 			Assert.Equal("//csta:forwardDN", updater.GetXPath("GetForwardingResponse"));
+			Assert.Equal("//csta:deviceID", updater.GetXPath("TransferCallResponse"));
 			Assert.Null(updater.GetXPath("UnknownEvent"));
 		}
 	}

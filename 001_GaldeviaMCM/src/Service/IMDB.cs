@@ -27,6 +27,9 @@ namespace Galdevia.MCM.Service
         public const string Ulaw = "0";
         public const string Alaw = "8";
 
+        // Separates the fields of a call entry: a line feed, which no SIP header value or URI holds
+        internal const char FIELD_SEPARATOR = '\n';
+
         // Router Adapter's Shared Class Reference
         private ADMapper adMapper;
 
@@ -35,8 +38,8 @@ namespace Galdevia.MCM.Service
 
         /// <summary>
         /// Both backing tables are static, so every IMDB instance shares the same call and redirect
-        /// data. The synchronized wrapper locks single calls only. A ContainsKey check followed by
-        /// Add is therefore not atomic, and Add throws if another thread added the key in between.
+        /// data. The synchronized wrapper locks single calls only, so a check followed by a change,
+        /// and an enumeration, hold the table's SyncRoot.
         /// </summary>
         private Hashtable callIdTable = Hashtable.Synchronized(UnSyn_callIdTable);
 
@@ -102,20 +105,23 @@ namespace Galdevia.MCM.Service
         /// </summary>
         public string GetNextRedirectEndPoint(string callId)
         {
-            RedirectTableEntry redirectEntry = (RedirectTableEntry)redirectTable[callId];
-            if (redirectEntry == null || redirectEntry.contacts == null || redirectEntry.contacts.Count == 0)
-                return "";
+            lock (redirectTable.SyncRoot)
+            {
+                RedirectTableEntry redirectEntry = (RedirectTableEntry)redirectTable[callId];
+                if (redirectEntry == null || redirectEntry.contacts == null || redirectEntry.contacts.Count == 0)
+                    return "";
            
-            // Syslog
-            MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "REDIRECT list count: " + redirectEntry.contacts.Count.ToString());
+                // Syslog
+                MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "REDIRECT list count: " + redirectEntry.contacts.Count.ToString());
 
-            string nextEndpoint = (string)redirectEntry.contacts[0];
-            redirectEntry.contacts.RemoveAt(0);
+                string nextEndpoint = (string)redirectEntry.contacts[0];
+                redirectEntry.contacts.RemoveAt(0);
 
-            if (redirectEntry.contacts.Count == 0)
-                removeRedirectEntry(callId);
+                if (redirectEntry.contacts.Count == 0)
+                    removeRedirectEntry(callId);
 
-            return nextEndpoint;
+                return nextEndpoint;
+            }
         }
 
         /// <summary>
@@ -124,30 +130,33 @@ namespace Galdevia.MCM.Service
         /// </summary>
         public void AddRedirectEndpoint(string callId, string EP)
         {
-            // Get the Redirect Entry for this Call Id
+            lock (redirectTable.SyncRoot)
+            {
+                // Get the Redirect Entry for this Call Id
 
-            RedirectTableEntry redirectEntry = (RedirectTableEntry)redirectTable[callId];
+                RedirectTableEntry redirectEntry = (RedirectTableEntry)redirectTable[callId];
             
-            // If this being processed for the very first time, create an Entry if non exists
+                // If this being processed for the very first time, create an Entry if non exists
 
-            if (redirectEntry == null)
-            {
-                redirectEntry = new RedirectTableEntry();
-                redirectTable.Add(callId, redirectEntry);
-            }
+                if (redirectEntry == null)
+                {
+                    redirectEntry = new RedirectTableEntry();
+                    redirectTable.Add(callId, redirectEntry);
+                }
 
-            try
-            {
-                // Add the redirect contact
-                redirectEntry.contacts.Add(EP);
-            }
-            catch (Exception ex)
-            {
-                MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG,
-                    "AddRedirectEndpoint: Exception: " + ex.Message + ex.StackTrace);
+                try
+                {
+                    // Add the redirect contact
+                    redirectEntry.contacts.Add(EP);
+                }
+                catch (Exception ex)
+                {
+                    MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG,
+                        "AddRedirectEndpoint: Exception: " + ex.Message + ex.StackTrace);
 
-                MCM.MCMEventLog.WriteEntry(logEvents.GetDescriptionByID(301) + ex.Message + ex.StackTrace,
-                   logEvents.GetEntryTypeByID(301), 301);
+                    MCM.MCMEventLog.WriteEntry(logEvents.GetDescriptionByID(301) + ex.Message + ex.StackTrace,
+                       logEvents.GetEntryTypeByID(301), 301);
+                }
             }
 
         } // AddRedirectEndpoint()
@@ -169,20 +178,22 @@ namespace Galdevia.MCM.Service
             string callId = adMapper.GetCallId(request);
 
             // Add IMDB Entry only if not already exists
-            if ((callId != null) && !(callIdTable.ContainsKey(callId)))
+            lock (callIdTable.SyncRoot)
             {
+                if ((callId != null) && !(callIdTable.ContainsKey(callId)))
+                {
 
-                // Each call entry is one comma-separated string of seven fields: type, To header,
-                // creation day of year, E164 CLID (incoming) or Request-URI (outgoing), mediation
-                // pointer, mediation counter and codec. For example "I,x,152,y,,," splits into
-                // seven fields with the last three empty. Readers split on ',' and index by
-                // position, so a value containing a comma shifts every later field.
-                string entry = INCOMING + ','
-                                + toHeaderContent + ',' + DateTime.Now.DayOfYear.ToString() + ','
-                                + e164ClidHeaderContent + ",,,";
+                    // Each call entry is one string of seven fields joined by FIELD_SEPARATOR:
+                    // type, To header, creation day of year, E164 CLID (incoming) or Request-URI
+                    // (outgoing), mediation pointer, mediation counter and codec, the last three
+                    // empty here. Readers split on FIELD_SEPARATOR and index by position.
+                    string entry = INCOMING + FIELD_SEPARATOR
+                                    + toHeaderContent + FIELD_SEPARATOR + DateTime.Now.DayOfYear.ToString() + FIELD_SEPARATOR
+                                    + e164ClidHeaderContent + new string(FIELD_SEPARATOR, 3);
 
-                callIdTable.Add(callId, entry);
+                    callIdTable.Add(callId, entry);
 
+                }
             }
 
         } // AddIncomingEntry
@@ -208,30 +219,33 @@ namespace Galdevia.MCM.Service
 
                 // Only INCOMING entries are changed. A missing entry, an outgoing entry or an
                 // exception all fall through to the "not set" log below.
-                if ((callId != null) && callIdTable.ContainsKey(callId))
+                lock (callIdTable.SyncRoot)
                 {
-                    // Parse the imdb entry to replace the ToHeader Content
-                    char[] delim = { ',' };
-                    string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-
-                    if (ImdbEntry.Length >= 2)
+                    if ((callId != null) && callIdTable.ContainsKey(callId))
                     {
-                        if (ImdbEntry[0] != INCOMING)
+                        // Parse the imdb entry to replace the ToHeader Content
+                        char[] delim = { FIELD_SEPARATOR };
+                        string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+
+                        if (ImdbEntry.Length >= 2)
                         {
-                            MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "UpdateIncomingEntryToHeader: this is not INCOMING session");
+                            if (ImdbEntry[0] != INCOMING)
+                            {
+                                MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "UpdateIncomingEntryToHeader: this is not INCOMING session");
+                                return;
+                            }
+
+                            // Remove followed by Add replaces the stored string. The day field is
+                            // carried over, so an update never resets the entry's age for the audit.
+                            ImdbEntry[1] = toHeaderContent;
+
+                            // Remove the existing entry
+                            callIdTable.Remove(callId);
+
+                            // Add the updated entry
+                            callIdTable.Add(callId, String.Join(FIELD_SEPARATOR.ToString(), ImdbEntry));
                             return;
                         }
-
-                        // Remove followed by Add replaces the stored string. The day field is
-                        // carried over, so an update never resets the entry's age for the audit.
-                        ImdbEntry[1] = toHeaderContent;
-
-                        // Remove the existing entry
-                        callIdTable.Remove(callId);
-
-                        // Add the updated entry
-                        callIdTable.Add(callId, String.Join(",", ImdbEntry));
-                        return;
                     }
                 }
             }
@@ -253,14 +267,17 @@ namespace Galdevia.MCM.Service
             string callId = adMapper.GetCallId(request);
 
             // Add IMDB Entry only if not already exists
-            if ((callId != null) && !(callIdTable.ContainsKey(callId)))
+            lock (callIdTable.SyncRoot)
             {
+                if ((callId != null) && !(callIdTable.ContainsKey(callId)))
+                {
 
-                string entry = INCOMING + ',' + toHeaderContent + ',' + DateTime.Now.DayOfYear.ToString() + ','
-                    + e164ClidHeaderContent + ',' + sessionMediationPointer + ',' + sessionMediationCounter + ',';
+                    string entry = INCOMING + FIELD_SEPARATOR + toHeaderContent + FIELD_SEPARATOR + DateTime.Now.DayOfYear.ToString() + FIELD_SEPARATOR
+                        + e164ClidHeaderContent + FIELD_SEPARATOR + sessionMediationPointer + FIELD_SEPARATOR + sessionMediationCounter + FIELD_SEPARATOR;
 
-                callIdTable.Add(callId, entry);
+                    callIdTable.Add(callId, entry);
 
+                }
             }
 
         } // AddIncomingMediationEntry
@@ -273,19 +290,21 @@ namespace Galdevia.MCM.Service
             string callId = adMapper.GetCallId(request);
 
             // Update IMDB Entry only if it already exists
-            if ((callId != null) && callIdTable.ContainsKey(callId))
+            lock (callIdTable.SyncRoot)
             {
+                if ((callId != null) && callIdTable.ContainsKey(callId))
+                {
 
-                // Parse the imdb entry.
-                char[] delim = { ',' };
-                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-                // Every Add method writes seven fields, so indexes 4 and 5 exist unless a stored
-                // value contained a comma.
-                ImdbEntry[4] = sessionMediationPointer;
-                ImdbEntry[5] = sessionMediationCounter;
+                    // Parse the imdb entry.
+                    char[] delim = { FIELD_SEPARATOR };
+                    string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+                    // Every Add method writes seven fields, so indexes 4 and 5 exist.
+                    ImdbEntry[4] = sessionMediationPointer;
+                    ImdbEntry[5] = sessionMediationCounter;
 
-                callIdTable.Remove(callId);
-                callIdTable.Add(callId, String.Join(",", ImdbEntry));
+                    callIdTable.Remove(callId);
+                    callIdTable.Add(callId, String.Join(FIELD_SEPARATOR.ToString(), ImdbEntry));
+                }
             }
 
         } // UpdateIncomingMediationEntry
@@ -302,7 +321,7 @@ namespace Galdevia.MCM.Service
 
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
-                char[] delim = { ',' };
+                char[] delim = { FIELD_SEPARATOR };
                 string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
                 // Field 3 holds the E164 CLID only for incoming entries. For outgoing entries it
                 // holds the Request-URI, which is also the field GetOriginalRequestURI reads.
@@ -327,7 +346,7 @@ namespace Galdevia.MCM.Service
 
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
-                char[] delim = { ',' };
+                char[] delim = { FIELD_SEPARATOR };
                 string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
                 sessionMediationPointer = ImdbEntry[4];
 
@@ -350,7 +369,7 @@ namespace Galdevia.MCM.Service
 
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
-                char[] delim = { ',' };
+                char[] delim = { FIELD_SEPARATOR };
                 string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
                 sessionMediationCounter = ImdbEntry[5];
 
@@ -374,13 +393,16 @@ namespace Galdevia.MCM.Service
             {
                 // No To header is kept for outgoing calls. Field 1 is empty, so GetToHeaderContent
                 // returns "" for them rather than null.
-                string entry = OUTGOING + ','
-                                + "" + ',' + DateTime.Now.DayOfYear.ToString() + ','
-                                 + request.RequestUri + ",,,";
+                string entry = OUTGOING + FIELD_SEPARATOR
+                                + "" + FIELD_SEPARATOR + DateTime.Now.DayOfYear.ToString() + FIELD_SEPARATOR
+                                 + request.RequestUri + new string(FIELD_SEPARATOR, 3);
 
                 // Add IMDB Entry - We don't have ToHeader for Outgoing Sessions
-                if (!(callIdTable.ContainsKey(callId)))
-                    callIdTable.Add(callId, entry);
+                lock (callIdTable.SyncRoot)
+                {
+                    if (!(callIdTable.ContainsKey(callId)))
+                        callIdTable.Add(callId, entry);
+                }
             }
         }
 
@@ -414,7 +436,7 @@ namespace Galdevia.MCM.Service
 
 			if ((callId != null) && callIdTable.ContainsKey(callId))
 			{
-				char[] delim = { ',' };
+				char[] delim = { FIELD_SEPARATOR };
 				string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
 				callType = ImdbEntry[0];
 
@@ -438,7 +460,7 @@ namespace Galdevia.MCM.Service
 			{
 				// Retrieve RequestURI from Table Entry
 
-				char[] delim = { ',' };
+				char[] delim = { FIELD_SEPARATOR };
 				string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
 				RequestURI = ImdbEntry[3];
 
@@ -462,7 +484,7 @@ namespace Galdevia.MCM.Service
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
                 // To Header is saved Only For Incoming Sessions
-                char[] delim = { ',' };
+                char[] delim = { FIELD_SEPARATOR };
                 string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
                 toHeaderContent = ImdbEntry[1];
 
@@ -489,7 +511,7 @@ namespace Galdevia.MCM.Service
 
                 if ((callId != null) && callIdTable.ContainsKey(callId))
                 {
-                    char[] delim = { ',' };
+                    char[] delim = { FIELD_SEPARATOR };
                     string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
 
                     if (ImdbEntry.Length >= 7)
@@ -519,23 +541,26 @@ namespace Galdevia.MCM.Service
 				// Get Call Id From SIP Request Message
                 string callId = adMapper.GetCallId(message);
 
-                if ((callId != null) && callIdTable.ContainsKey(callId))
+                lock (callIdTable.SyncRoot)
                 {
-                    char[] delim = { ',' };
-                    string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-                    
-                    // Field 6 is the last of the seven. An entry with fewer fields is left alone
-                    // and logged as not set.
-                    if (ImdbEntry.Length >= 7)
+                    if ((callId != null) && callIdTable.ContainsKey(callId))
                     {
-                        ImdbEntry[6] = codec;
+                        char[] delim = { FIELD_SEPARATOR };
+                        string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+                    
+                        // Field 6 is the last of the seven. An entry with fewer fields is left alone
+                        // and logged as not set.
+                        if (ImdbEntry.Length >= 7)
+                        {
+                            ImdbEntry[6] = codec;
 
-                        // Remove existing entry
-                        callIdTable.Remove(callId);
+                            // Remove existing entry
+                            callIdTable.Remove(callId);
 
-                        // Add the updated entry
-                        callIdTable.Add(callId, String.Join(",", ImdbEntry));
-                        return;
+                            // Add the updated entry
+                            callIdTable.Add(callId, String.Join(FIELD_SEPARATOR.ToString(), ImdbEntry));
+                            return;
+                        }
                     }
                 }
             }
@@ -592,29 +617,30 @@ namespace Galdevia.MCM.Service
                     int day = now.DayOfYear;
 
                     // Keys are collected first and removed after the loop, because removing from a
-                    // Hashtable while enumerating it makes the enumerator throw. The synchronized
-                    // wrapper does not lock enumeration, so an add or remove from another thread
-                    // during this loop also throws. That exception ends this run through the catch
-                    // below.
-                    foreach (string key in callIdTable.Keys)
+                    // Hashtable while enumerating it makes the enumerator throw. The loop holds
+                    // SyncRoot, so other threads wait to add or remove until it ends.
+                    lock (callIdTable.SyncRoot)
                     {
-                        // Session Creation Day of the Entry
-                        char[] delim = { ',' };
-                        string[] entry = ((string)(callIdTable[key])).Split(delim);
-
-                        // An entry is stale once at least two calendar days have passed since its
-                        // creation day. Created on day 100, it survives the audit on day 101 and
-                        // is removed on day 102. Across New Year the difference turns negative: an
-                        // entry from day 365 is kept on day 1 and removed from day 2 on. A
-                        // non-numeric day field throws and ends the run.
-                        int entryDay = Convert.ToInt32(entry[2]);
-
-                        // If the Entry is More than 1 Day Old
-                        // We have to account FOR 12:01AM CalId Creation, resulting in 2Days Stale entry for some of the calls
-                        if ((day - entryDay > 1) || ((day - entryDay < 0) && (day >= 2)))
+                        foreach (string key in callIdTable.Keys)
                         {
-                            // Add the Stale Entry to List for later deletion
-                            entriesToBeDeleted.Add(key);
+                            // Session Creation Day of the Entry
+                            char[] delim = { FIELD_SEPARATOR };
+                            string[] entry = ((string)(callIdTable[key])).Split(delim);
+
+                            // An entry is stale once at least two calendar days have passed since its
+                            // creation day. Created on day 100, it survives the audit on day 101 and
+                            // is removed on day 102. Across New Year the difference turns negative: an
+                            // entry from day 365 is kept on day 1 and removed from day 2 on. A
+                            // non-numeric day field throws and ends the run.
+                            int entryDay = Convert.ToInt32(entry[2]);
+
+                            // If the Entry is More than 1 Day Old
+                            // We have to account FOR 12:01AM CalId Creation, resulting in 2Days Stale entry for some of the calls
+                            if ((day - entryDay > 1) || ((day - entryDay < 0) && (day >= 2)))
+                            {
+                                // Add the Stale Entry to List for later deletion
+                                entriesToBeDeleted.Add(key);
+                            }
                         }
                     }
 
@@ -639,17 +665,20 @@ namespace Galdevia.MCM.Service
                 {
                     DateTime now = DateTime.Now;
 
-                    foreach (string key in redirectTable.Keys)
+                    lock (redirectTable.SyncRoot)
                     {
-                        RedirectTableEntry entry = (RedirectTableEntry)redirectTable[key];
-                        TimeSpan timeDiff = now - entry.creationDate;
-
-                        // Anything older than 23 hours is removed, measured from when the first
-                        // contact was added.
-                        if (timeDiff.TotalHours > 23)
+                        foreach (string key in redirectTable.Keys)
                         {
-                            // Add the Stale Entry to List for later deletion
-                            entriesToBeDeleted.Add(key);
+                            RedirectTableEntry entry = (RedirectTableEntry)redirectTable[key];
+                            TimeSpan timeDiff = now - entry.creationDate;
+
+                            // Anything older than 23 hours is removed, measured from when the first
+                            // contact was added.
+                            if (timeDiff.TotalHours > 23)
+                            {
+                                // Add the Stale Entry to List for later deletion
+                                entriesToBeDeleted.Add(key);
+                            }
                         }
                     }
 

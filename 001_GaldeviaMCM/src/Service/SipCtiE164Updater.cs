@@ -50,7 +50,7 @@ namespace Galdevia.MCM.Service
             XPATH_MAP.Add("ConferencedEvent", deviceIdXPath);
             XPATH_MAP.Add("ForwardingEvent", string.Format(@"//{0}:forwardTo", CSTA_NS_PREFIX));
             XPATH_MAP.Add("ConnectionClearedEvent", deviceIdXPath);
-            XPATH_MAP.Add("transferCallResponse", string.Format("//{0}:deviceID", CSTA_NS_PREFIX));
+            XPATH_MAP.Add("TransferCallResponse", string.Format("//{0}:deviceID", CSTA_NS_PREFIX));
             XPATH_MAP.Add("SingleStepTransferResponse", string.Format("//{0}:deviceID", CSTA_NS_PREFIX));
             XPATH_MAP.Add("GetForwardingResponse", string.Format("//{0}:forwardDN", CSTA_NS_PREFIX));
         }
