@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Galdevia.MCM.Controls;
 using Galdevia.MCM.Shared;
@@ -142,6 +143,19 @@ namespace Galdevia.Tests
 		}
 
 		[Fact]
+		public void AnswersWhileTheCacheIsLoadedAgain()
+		{
+			TestFiles.WriteADCache();
+			ADCache adCache = new ADCache(new Syslog(), null, null);
+			adCache.Initialize();
+			Thread loader = new Thread(() => { for (int i = 0; i < 200; i++) adCache.Initialize(); });
+			loader.Start();
+			while (loader.IsAlive)
+				Assert.Equal("Ann Lee", adCache.getValue("displayName", "telephoneNumber", "+15550100"));
+			adCache.turnOff();
+		}
+
+		[Fact]
 		public void WithoutAFileNothingIsLoaded()
 		{
 			TestFiles.Delete("ADCache.db");
@@ -150,6 +164,11 @@ namespace Galdevia.Tests
 
 			Assert.False(ADCache.Initialized);
 			Assert.Null(adCache.getValues("telephoneNumber", "+15550100"));
+
+			// Turned off, it renews no more: a renew would load the cache again.
+			adCache.setRenewTimer(TimeSpan.Parse("04:00:00"));
+			adCache.turnOff();
+			Assert.False(((System.Timers.Timer)typeof(ADCache).GetField("renewTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adCache)).Enabled);
 		}
 
 		[Fact]

@@ -213,7 +213,7 @@ namespace Galdevia.MCM.Shared
                     nullPtr, nullPtr, _aclPtr, nullPtr);
 
             if (ret != 0)
-							throw new Win32Exception();
+							throw new Win32Exception(ret);
         }
 
 				public void Dispose()

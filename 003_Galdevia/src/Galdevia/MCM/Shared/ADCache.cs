@@ -99,6 +99,8 @@ namespace Galdevia.MCM.Shared
         public void turnOff()
         {
             MCMSyslog.Write(2, "AD Cache: turning off");
+            // The daily renew stops even when the cache was never loaded, since a renew loads it.
+            renewTimer.Stop();
             if (!Initialized)
             {
                 MCMSyslog.Write(2, "AD Cache: it has been turned off");
@@ -110,7 +112,6 @@ namespace Galdevia.MCM.Shared
                 {
                     _initialized = false;
                 }
-                renewTimer.Stop();
                 // When no file is open the indices are left as they are. They are empty anyway,
                 // since they are only filled from an open file.
                 if (_readFS == null)
@@ -120,6 +121,8 @@ namespace Galdevia.MCM.Shared
                     index.index.Clear();
                 }
                 _ADCacheIndices.Clear();
+                _readFS.Close();
+                _readFS = null;
             }
             MCMSyslog.Write(2, "AD Cache: turned off");
         }
@@ -260,50 +263,55 @@ namespace Galdevia.MCM.Shared
 
         public string getValue(string fieldName, string indexName, string indexValue)
         {
-            if (!Initialized)
+            // The lookup holds the lock that the renew's swap and loadIndices hold, so it never
+            // reads a closed file, a window another lookup is moving, or old indices on a new file.
+            lock (this)
             {
-                return null;
-            }
-            if (indexValue == null)
-            {
-                return null;
-            }
-            MCMSyslog.Write(2, "AD Cache: getValue: \nfield: \"" + fieldName + "\" indexName: \"" + indexName + "\" indexValue: \"" + indexValue + "\"");
-            // Keys are lowercased here to match the lowercased values renew writes for indexed
-            // columns.
-            indexValue = indexValue.ToLower();
-            foreach (ADCacheIndex index in _ADCacheIndices)
-            {
-                if ((string)index.Field == indexName)
+                if (!Initialized)
                 {
-                    // Hashtable returns null for a missing key instead of throwing.
-                    object offset = index.index[indexValue];
-                    if (offset == null)
-                    {
-                        MCMSyslog.Write(2, "AD Cache: getValue: Index found, record not found");
-                        return null;
-                    }
-                    string s = readString((long)offset);
-                    int i = 0;
-                    foreach (string str_val in s.Split(FIELD_SEPARATOR_CHAR))
-                    {
-                        // Fields are matched to column names by position in the header. Only the
-                        // first column with a given name is returned, even though msRTCSIP-Line
-                        // appears twice.
-                        if (i < _ADCacheIndices.Count && ((ADCacheIndex)_ADCacheIndices[i]).Field == fieldName)
-                        {
-                            MCMSyslog.Write(2, "AD Cache: getValue: \"" + str_val + "\" found");
-                            return str_val;
-                        }
-                        i++;
-                    }
-                    // If the field is missing in this index, the loop goes on to later columns
-                    // with the same index name and may look up again.
-                    MCMSyslog.Write(2, "AD Cache: getValue: return field not found");
+                    return null;
                 }
+                if (indexValue == null)
+                {
+                    return null;
+                }
+                MCMSyslog.Write(2, "AD Cache: getValue: \nfield: \"" + fieldName + "\" indexName: \"" + indexName + "\" indexValue: \"" + indexValue + "\"");
+                // Keys are lowercased here to match the lowercased values renew writes for indexed
+                // columns.
+                indexValue = indexValue.ToLower();
+                foreach (ADCacheIndex index in _ADCacheIndices)
+                {
+                    if ((string)index.Field == indexName)
+                    {
+                        // Hashtable returns null for a missing key instead of throwing.
+                        object offset = index.index[indexValue];
+                        if (offset == null)
+                        {
+                            MCMSyslog.Write(2, "AD Cache: getValue: Index found, record not found");
+                            return null;
+                        }
+                        string s = readString((long)offset);
+                        int i = 0;
+                        foreach (string str_val in s.Split(FIELD_SEPARATOR_CHAR))
+                        {
+                            // Fields are matched to column names by position in the header. Only the
+                            // first column with a given name is returned, even though msRTCSIP-Line
+                            // appears twice.
+                            if (i < _ADCacheIndices.Count && ((ADCacheIndex)_ADCacheIndices[i]).Field == fieldName)
+                            {
+                                MCMSyslog.Write(2, "AD Cache: getValue: \"" + str_val + "\" found");
+                                return str_val;
+                            }
+                            i++;
+                        }
+                        // If the field is missing in this index, the loop goes on to later columns
+                        // with the same index name and may look up again.
+                        MCMSyslog.Write(2, "AD Cache: getValue: return field not found");
+                    }
+                }
+                MCMSyslog.Write(2, "AD Cache: getValue: Index not found");
+                return null;
             }
-            MCMSyslog.Write(2, "AD Cache: getValue: Index not found");
-            return null;
         }
 
         public Hashtable getValues(string indexName, string indexValue)
@@ -313,40 +321,43 @@ namespace Galdevia.MCM.Shared
             {
                 throw new ArgumentNullException((indexName == null) ? "indexName" : "indexValue");
             }
-            if (!Initialized)
+            lock (this)
             {
+                if (!Initialized)
+                {
+                    return null;
+                }
+                MCMSyslog.Write(2, "AD Cache: getValues: indexName: \"" + indexName + "\" indexValue: \"" + indexValue + "\"");
+                indexValue = indexValue.ToLower();
+                foreach (ADCacheIndex index in _ADCacheIndices)
+                {
+                    if ((string)index.Field == indexName)
+                    {
+                        object offset = index.index[indexValue];
+                        if (offset == null)
+                        {
+                            MCMSyslog.Write(2, "AD Cache: getValues: Index found, record not found");
+                            return null;
+                        }
+                        string s = readString((long)offset);
+                        Hashtable dict = new Hashtable();
+                        int i = 0;
+                        foreach (string str_val in s.Split(FIELD_SEPARATOR_CHAR))
+                        {
+                            if (i < _ADCacheIndices.Count)
+                            {
+                                // When two columns share a name, the later one overwrites the earlier
+                                // in the dictionary.
+                                dict[((ADCacheIndex)_ADCacheIndices[i]).Field] = str_val;
+                            }
+                            i++;
+                        }
+                        return dict;
+                    }
+                }
+                MCMSyslog.Write(2, "AD Cache: getValues: Index not found");
                 return null;
             }
-            MCMSyslog.Write(2, "AD Cache: getValues: indexName: \"" + indexName + "\" indexValue: \"" + indexValue + "\"");
-            indexValue = indexValue.ToLower();
-            foreach (ADCacheIndex index in _ADCacheIndices)
-            {
-                if ((string)index.Field == indexName)
-                {
-                    object offset = index.index[indexValue];
-                    if (offset == null)
-                    {
-                        MCMSyslog.Write(2, "AD Cache: getValues: Index found, record not found");
-                        return null;
-                    }
-                    string s = readString((long)offset);
-                    Hashtable dict = new Hashtable();
-                    int i = 0;
-                    foreach (string str_val in s.Split(FIELD_SEPARATOR_CHAR))
-                    {
-                        if (i < _ADCacheIndices.Count)
-                        {
-                            // When two columns share a name, the later one overwrites the earlier
-                            // in the dictionary.
-                            dict[((ADCacheIndex)_ADCacheIndices[i]).Field] = str_val;
-                        }
-                        i++;
-                    }
-                    return dict;
-                }
-            }
-            MCMSyslog.Write(2, "AD Cache: getValues: Index not found");
-            return null;
         }
 
         //get data from AD and fill cache
@@ -565,6 +576,8 @@ namespace Galdevia.MCM.Shared
                     catch (System.Runtime.InteropServices.COMException e)
                     {
                         MCMSyslog.Write(2, "AD Cache: LDAP exception: " + e.Message);
+                        // A search that failed leaves the file short: it must not replace the cache.
+                        throw;
                     }
                     MCMSyslog.Write(2, "AD Cache: domain search finished");
                 }

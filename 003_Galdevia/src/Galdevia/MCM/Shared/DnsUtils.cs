@@ -8,12 +8,15 @@ namespace Galdevia.MCM.Shared
 	public class DnsUtils
 	{
 		/// <summary>
-		/// One shared event and result fields: an instance handles one lookup at a time.
+		/// One shared event and result fields: an instance handles one lookup at a time, and only
+		/// the callback of the lookup in progress writes them.
 		/// </summary>
 		private AutoResetEvent resolveDone;
 		private string hostName;
 		private string ipAddress;
 		private Syslog MCMSyslog;
+		// The lookup being waited for: a callback of an earlier one, which timed out, is dropped.
+		private object lookup;
 
 		/// <summary>
 		/// Prepare for a DNS request
@@ -29,22 +32,40 @@ namespace Galdevia.MCM.Shared
 
 		private void resolveIPAddressCallback(IAsyncResult ar)
 		{
-			// End async name resolve op
-			try 
+			lock (resolveDone)
 			{
-				hostName = Dns.EndGetHostEntry(ar).HostName;
-			}
-			catch(Exception ex)
-			{
-				if (MCMSyslog != null)
+				if (ar.AsyncState != lookup)
+					return;
+				// End async name resolve op
+				try 
 				{
-					MCMSyslog.Write(2, "DnsUtils: resolveCallback: Exception: " + ex.Message);
-				}  
-				// On failure the caller gets the IP back in place of a name.
-				hostName = ipAddress;
+					hostName = Dns.EndGetHostEntry(ar).HostName;
+				}
+				catch(Exception ex)
+				{
+					if (MCMSyslog != null)
+					{
+						MCMSyslog.Write(2, "DnsUtils: resolveCallback: Exception: " + ex.Message);
+					}  
+					// On failure the caller gets the IP back in place of a name.
+					hostName = ipAddress;
+				}
+				// Signal completion to resolveIP()
+				resolveDone.Set();
 			}
-			// Signal completion to resolveIP()
-			resolveDone.Set();
+		}
+
+		/// <summary>
+		/// Starts a lookup: from here on the callbacks of earlier lookups are dropped
+		/// </summary>
+		private object newLookup()
+		{
+			lock (resolveDone)
+			{
+				lookup = new object();
+				resolveDone.Reset();
+				return lookup;
+			}
 		}
 
 		/// <summary>
@@ -68,10 +89,11 @@ namespace Galdevia.MCM.Shared
 				}  
 				return ip;
 			}
+			object thisLookup = newLookup();
 			ipAddress = ip;
 
 			// Perform resolution async.
-			Dns.BeginGetHostEntry(ipAddress, new AsyncCallback(resolveIPAddressCallback), this);
+			Dns.BeginGetHostEntry(ipAddress, new AsyncCallback(resolveIPAddressCallback), thisLookup);
 
 			// Wait until resolve completes input ip
 			if(resolveDone.WaitOne(1000, true))
@@ -99,37 +121,42 @@ namespace Galdevia.MCM.Shared
 
 		private void resolveHostCallback(IAsyncResult ar)
 		{
-			// End async name resolve op
-			try 
+			lock (resolveDone)
 			{
-				IPHostEntry hostInfo = Dns.EndGetHostEntry(ar);
-			
-				// If no IPv4 address is found the host name is returned unchanged.
-				ipAddress = hostName; // in case we have problems with the name loop
-
-				if (hostInfo != null)
+				if (ar.AsyncState != lookup)
+					return;
+				// End async name resolve op
+				try 
 				{
-					foreach(IPAddress addr in hostInfo.AddressList)
+					IPHostEntry hostInfo = Dns.EndGetHostEntry(ar);
+			
+					// If no IPv4 address is found the host name is returned unchanged.
+					ipAddress = hostName; // in case we have problems with the name loop
+
+					if (hostInfo != null)
 					{
-						// Keeps the last IPv4 address in the list; IPv6 entries are skipped.
-						if (addr.AddressFamily.ToString() == ProtocolFamily.InterNetwork.ToString())
+						foreach(IPAddress addr in hostInfo.AddressList)
 						{
-							ipAddress = addr.ToString();
+							// Keeps the last IPv4 address in the list; IPv6 entries are skipped.
+							if (addr.AddressFamily.ToString() == ProtocolFamily.InterNetwork.ToString())
+							{
+								ipAddress = addr.ToString();
+							}
 						}
 					}
 				}
-			}
-			catch(Exception ex)
-			{
-				if (MCMSyslog != null)
+				catch(Exception ex)
 				{
-					MCMSyslog.Write(2, "DnsUtils: resolveHostCallback: Exception: " + ex.Message);
-				}  
-				ipAddress = hostName;
-			}
+					if (MCMSyslog != null)
+					{
+						MCMSyslog.Write(2, "DnsUtils: resolveHostCallback: Exception: " + ex.Message);
+					}  
+					ipAddress = hostName;
+				}
 
-			// Signal completion to resolveHost()
-			resolveDone.Set();
+				// Signal completion to resolveHost()
+				resolveDone.Set();
+			}
 		}
 
 		/// <summary>
@@ -147,10 +174,11 @@ namespace Galdevia.MCM.Shared
 			{
 				MCMSyslog.Write(2, "DnsUtils: resolveHost: invoked for " + host);
 			}  
+			object thisLookup = newLookup();
 			hostName = host;
 
 			// Perform resolution async.
-			Dns.BeginGetHostEntry(host, new AsyncCallback(resolveHostCallback), this);
+			Dns.BeginGetHostEntry(host, new AsyncCallback(resolveHostCallback), thisLookup);
 
 			// Wait until resolve completes input ip
 			if(resolveDone.WaitOne(1000, true))

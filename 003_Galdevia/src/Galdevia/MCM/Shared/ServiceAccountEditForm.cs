@@ -35,6 +35,9 @@ namespace Galdevia.MCM.Shared
 			int    dwLogonProvider,
 			out int    phToken);
 
+		[DllImport("kernel32.dll", SetLastError=true)]
+		public static extern bool CloseHandle(IntPtr hObject);
+
 
 		//---------------- Properties -------
 		public string userName { get { return AccountNameBox.Text; } }
@@ -437,8 +440,9 @@ namespace Galdevia.MCM.Shared
 					// The new user must be committed before SetPassword is invoked, because the
 					// password can only be set on an object that already exists in the directory.
 					// The remaining attributes are written afterwards by the second CommitChanges.
-					dentry = dEntry.Children.Add("CN=" + nbUserName, "user");
-					dentry.CommitChanges();
+					DirectoryEntry newUser = dEntry.Children.Add("CN=" + nbUserName, "user");
+					newUser.CommitChanges();
+					dentry = newUser;
 					dentry.Invoke("SetPassword", new object[] { PasswordBox.Text });
 					dentry.Properties["userAccountControl"].Value = 0x10000;
 					dentry.Properties["userPrincipalName"].Value = nbUserName + "@" + fqDomainName;
@@ -450,7 +454,7 @@ namespace Galdevia.MCM.Shared
 				}
 				catch( Exception e1)
 				{
-					// A non-null dentry means the user object was already added, so the
+					// A non-null dentry means the user object was already committed, so the
 					// half-created account is deleted before reporting. The message assumes the
 					// password was the cause. A null dentry means the failure happened before the
 					// object was created.
@@ -496,7 +500,10 @@ namespace Galdevia.MCM.Shared
 				5, //LOGON32_LOGON_SERVICE,   
 				0, //LOGON32_PROVIDER_DEFAULT,
 				out tokenLogon))
+			{
+				CloseHandle(new IntPtr(tokenLogon));
 				return true;
+			}
 
 			nlastError = Marshal.GetLastWin32Error();
 			// This error code is treated as a successful validation, just like a successful logon.
