@@ -1468,7 +1468,8 @@ namespace Galdevia.MCM.Console
                     pictureBoxErrorMCM.Visible = true;
                     this.Refresh();
                     // Short pauses around Stop and Start let the repainted status show. Both waits
-                    // block the UI thread, and the Running wait has no timeout.
+                    // block the UI thread. The Running wait ends after 5 seconds, as Start's does,
+                    // and a service that does not come up then shows NOT RESPONDING below.
                     System.Threading.Thread.Sleep(1000); 
                     mcmServiceController.Stop();
                     mcmServiceController.WaitForStatus(ServiceControllerStatus.Stopped);
@@ -1488,7 +1489,7 @@ namespace Galdevia.MCM.Console
                     System.Threading.Thread.Sleep(1000); 
                     mcmServiceController.Start();
                     labelStatusMCM.Text = "PENDING";
-                    mcmServiceController.WaitForStatus(ServiceControllerStatus.Running);
+                    mcmServiceController.WaitForStatus(ServiceControllerStatus.Running, new System.TimeSpan(0, 0, 5));
                     if (mcmServiceController.Status == ServiceControllerStatus.Running)
                     {
                         menuItemActionsStart.Enabled = false;
@@ -1592,9 +1593,9 @@ namespace Galdevia.MCM.Console
                         else
                         {
                             // Only when both services run does the service tile take its text from
-                            // shared value 5. Any text other than "PENDING" is treated as healthy
-                            // and painted blue.
-                            labelStatusMCM.Text = exchangeData.getValue(5);
+                            // shared value 5, or RUNNING while the shared data cannot be opened. Any
+                            // text other than "PENDING" is treated as healthy and painted blue.
+                            labelStatusMCM.Text = exchangeData != null ? exchangeData.getValue(5) : "RUNNING";
                             if (labelStatusMCM.Text == "PENDING")
                             {
                                 labelStatusMCM.Image = pictureBoxRed.Image;
