@@ -34,9 +34,7 @@ namespace Galdevia.MCM.Shared {
         /// </summary>
         public UInt16 AceSize;
     }
-}
 
-namespace Galdevia.MCM.Shared {
     /// <summary>
     /// ACE types and flags, with WinNT.h's values.
     /// </summary>
