@@ -1009,7 +1009,7 @@ namespace Galdevia.MCM.Console
                         mcmserCon.WaitForStatus(ServiceControllerStatus.Running, new System.TimeSpan(0, 0, 5));
                         // Custom command 128 is sent to the service right after it starts, the
                         // same command sent after a settings restore.
-                        mcmserCon.ExecuteCommand(128);
+                        mcmserCon.ExecuteCommand(ServiceCommand.UpdateConfigData);
                     }
                 }
                 else
@@ -1021,7 +1021,7 @@ namespace Galdevia.MCM.Console
                         {
                             // On a running service no Stop/Start is issued; only custom command
                             // 128 is sent.
-                            mcmserCon.ExecuteCommand(128);
+                            mcmserCon.ExecuteCommand(ServiceCommand.UpdateConfigData);
                         }
                     }
                 }
@@ -1394,7 +1394,7 @@ namespace Galdevia.MCM.Console
                     {
                         // Sends custom command 128 to the service after the restored file has been
                         // copied and read.
-                        mcmServiceController.ExecuteCommand(128);
+                        mcmServiceController.ExecuteCommand(ServiceCommand.UpdateConfigData);
                     }
                     catch (Exception)
                     {
@@ -1595,7 +1595,7 @@ namespace Galdevia.MCM.Console
                             // Only when both services run does the service tile take its text from
                             // shared value 5, or RUNNING while the shared data cannot be opened. Any
                             // text other than "PENDING" is treated as healthy and painted blue.
-                            labelStatusMCM.Text = exchangeData != null ? exchangeData.getValue(5) : "RUNNING";
+                            labelStatusMCM.Text = exchangeData != null ? exchangeData.getValue(ExchangeData.mcmConnectStatus) : "RUNNING";
                             if (labelStatusMCM.Text == "PENDING")
                             {
                                 labelStatusMCM.Image = pictureBoxRed.Image;
@@ -1704,7 +1704,7 @@ namespace Galdevia.MCM.Console
                     {
                         // Shared value 0 is the primary server status and value 1 the secondary.
                         // An empty string is shown as UNKNOWN.
-                        string priStatus = exchangeData.getValue(0);
+                        string priStatus = exchangeData.getValue(ExchangeData.primaryNrsStatus);
                         if (priStatus == "NOT RESPONDING" || priStatus == "UNKNOWN")
                         {
                             priNRSStatusLabel.Image = pictureBoxRed.Image;
@@ -1752,7 +1752,7 @@ namespace Galdevia.MCM.Console
                     }
                     else
                     {
-                        string secStatus = exchangeData.getValue(1);
+                        string secStatus = exchangeData.getValue(ExchangeData.secondaryNrsStatus);
 
                         if (secStatus == "NOT RESPONDING" || secStatus == "UNKNOWN")
                         {
@@ -2145,7 +2145,7 @@ namespace Galdevia.MCM.Console
         {
             try
             {
-                mcmServiceController.ExecuteCommand(129);
+                mcmServiceController.ExecuteCommand(ServiceCommand.GetActiveCallsCount);
             }
             catch (Exception)
             {
@@ -2176,7 +2176,7 @@ namespace Galdevia.MCM.Console
 
                 // Custom command 129 is sent first. The short sleep gives the service time before
                 // shared value 2 is read as the call count.
-                mcmServiceController.ExecuteCommand(129);
+                mcmServiceController.ExecuteCommand(ServiceCommand.GetActiveCallsCount);
                 System.Threading.Thread.Sleep(100);
                 // Shown as "0" when the shared data could not be opened.
                 string cnt = "0";
@@ -2184,7 +2184,7 @@ namespace Galdevia.MCM.Console
                 if (exchangeData != null)
                 {
                     exchangeData.Refresh();
-                    cnt = exchangeData.getValue(2);
+                    cnt = exchangeData.getValue(ExchangeData.activeCallsCount);
                 }
                 System.Windows.Forms.MessageBox.Show("Active Calls Count = " + cnt + "   ", "Count");
             }

@@ -89,7 +89,7 @@ namespace Galdevia.MCM.Service
 			// last values until the next tick.
 			if(!ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessHeartBeatEvent)))
 			{
-				MCM.MCMSyslog.Write(2,
+				MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG,
 					"Can not queue Mediation Servers Health Check task");
 			}
 		}
@@ -99,7 +99,7 @@ namespace Galdevia.MCM.Service
 		/// </summary>
 		private void ProcessHeartBeatEvent(Object oo)
 		{
-			MCM.MCMSyslog.Write(2, "MediationServersHealthChecker: ProcessHeartBeatEvent invoked");
+			MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "MediationServersHealthChecker: ProcessHeartBeatEvent invoked");
 			// The protected constructor leaves the table null; in that case ticks only log and
 			// probe nothing.
 			if(_medServersTable != null)
@@ -113,7 +113,7 @@ namespace Galdevia.MCM.Service
 					{
 						socketClientTransaction = new Socket_ClientTansaction();
 						socketClientTransaction.ResponseReceived += new Socket_ClientTansaction.ResponseReceivedEventHandler(SocketResponeReceivedHandler);
-						if (ConfigurationData.mediationTransport == 1)
+						if (ConfigurationData.mediationTransport == (int)ConfigurationData.Transport.TLS)
 						{
 							socketClientTransaction.useLocalHost = true;
 						}
@@ -128,7 +128,7 @@ namespace Galdevia.MCM.Service
 
 		private void SocketResponeReceivedHandler(Object sender, Socket_ResponseReceivedEventArgs args)
 		{
-			MCM.MCMSyslog.Write(2,
+			MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG,
 				"MediationServersHealthChecker: SocketResponeReceivedHandler response received for " + args.ClientTransaction.Request.destIPAddress + ", status: " + args.Response.StatusCode);
 			// Any other status marks the server down. A server that never replies keeps its
 			// previous value, because the table is only written here.
@@ -150,13 +150,13 @@ namespace Galdevia.MCM.Service
 						// Assigning by key adds an entry if the key is absent. A null key throws
 						// ArgumentNullException, which is caught and logged below.
 						_medServersTable[args.ClientTransaction.Request.destIPAddress] = ipStatus;
-						MCM.MCMSyslog.Write(2,
+						MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG,
 							"MediationServersHealthChecker: status changed " + args.ClientTransaction.Request.destIPAddress + " : " + _medServersTable[args.ClientTransaction.Request.destIPAddress]);
 					}
 				}
 				catch(ArgumentNullException e)
 				{
-					MCM.MCMSyslog.Write(2,
+					MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG,
 						"MedServersHealthChecker: " + e.Message);
 				}
 			}
@@ -169,7 +169,7 @@ namespace Galdevia.MCM.Service
 			
 			// Transport 1 addresses the server by the host name resolved from the table's IP. The
 			// same condition sets useLocalHost on the transaction.
-			if (ConfigurationData.mediationTransport == 1)
+			if (ConfigurationData.mediationTransport == (int)ConfigurationData.Transport.TLS)
 			{
 				// This is to convert IP address to Hostname
 				DnsUtils dnsUtils = new DnsUtils(MCM.MCMSyslog);

@@ -438,7 +438,7 @@ namespace Galdevia.MCM.Service
 		{
 			switch (ConfigurationData.regTransport)
 			{
-				case 0: // tcp
+				case (int)ConfigurationData.Transport.TCP:
 					if (ConfigurationData.enableSRS || ConfigurationData.enableSPS)
 					{
 						// If no server is ACTIVE, getNRSAddress returns null and setMAddr leaves
@@ -451,7 +451,7 @@ namespace Galdevia.MCM.Service
 					}
 					requestURI = this.setTransport(requestURI, "tcp");
 					break;
-				case 1:
+				case (int)ConfigurationData.Transport.TLS:
 					Galdevia.MCM.Shared.DnsUtils dnsUtils = new DnsUtils(MCM.MCMSyslog);
 
 					if (ConfigurationData.enableSRS || ConfigurationData.enableSPS)
@@ -853,10 +853,10 @@ namespace Galdevia.MCM.Service
 			Socket_Request request;
 			switch (ConfigurationData.regTransport)
 			{
-				case 0://tcp
+				case (int)ConfigurationData.Transport.TCP:
 					request = new Socket_Request("OPTIONS", "sip:" + this.domainName + ":" + ConfigurationData.regPort + ";maddr=" + nrsIPAddress + ";transport=tcp");
 					break;
-				case 1://tls
+				case (int)ConfigurationData.Transport.TLS:
 					Galdevia.MCM.Shared.DnsUtils dnsUtils = new DnsUtils(MCM.MCMSyslog);
 
 					request = new Socket_Request("OPTIONS", "sip:" + this.domainName + ":" + ConfigurationData.regPort + ";maddr-hidden=" + dnsUtils.resolveIPAddress(nrsIPAddress) + ";transport=tls");
@@ -893,7 +893,7 @@ namespace Galdevia.MCM.Service
 
 			switch (ConfigurationData.regTransport)
 			{
-				case 0://tcp
+				case (int)ConfigurationData.Transport.TCP:
 					request = new Socket_Request("REGISTER", "sip:" + this.domainName + ":" 
 						+ ConfigurationData.regPort + ";maddr=" + nrsIPAddress + ";transport=tcp"); 
 					request.AllHeaders.Add(new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.Contact,
@@ -902,7 +902,7 @@ namespace Galdevia.MCM.Service
 							ConfigurationData.registerationIPAddress + ";Transport=TCP"));
 
 					break;
-				case 1://tls
+				case (int)ConfigurationData.Transport.TLS:
 					Galdevia.MCM.Shared.DnsUtils dnsUtils = new DnsUtils(MCM.MCMSyslog);
 
 					request = new Socket_Request("REGISTER", "sip:" + this.domainName + ":" + ConfigurationData.regPort + ";maddr-hidden=" + dnsUtils.resolveIPAddress(nrsIPAddress) + ";transport=tls"); 

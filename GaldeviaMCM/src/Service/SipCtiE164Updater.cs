@@ -187,8 +187,8 @@ namespace Galdevia.MCM.Service
             }
             catch (ArgumentException e)
             {
-                MCM.MCMSyslog.Write(2, "SipCtiE164Updater: unable to parse URI: " + telUri);
-                MCM.MCMSyslog.Write(2, "SipCtiE164Updater: " + e.Message);
+                MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "SipCtiE164Updater: unable to parse URI: " + telUri);
+                MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "SipCtiE164Updater: " + e.Message);
                 // Both outputs are null on a parse failure, which makes Update return the input
                 // unchanged.
                 phone = null;

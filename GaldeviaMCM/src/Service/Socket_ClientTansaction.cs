@@ -123,7 +123,7 @@ namespace Galdevia.MCM.Service
 			}
 			catch (Exception e)
 			{
-				MCM.MCMSyslog.Write(2, "Socket_ClientTansaction: " + host + ":" + port + ": " + e.Message);
+				MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "Socket_ClientTansaction: " + host + ":" + port + ": " + e.Message);
 				response = null;
 			}
 

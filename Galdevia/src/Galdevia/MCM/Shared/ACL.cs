@@ -97,7 +97,7 @@ namespace Galdevia.MCM.Shared
                 bool isSidEqual = false; // assume they are not
 
                 // put the new ace in front of the first access allowed ace
-                if (!isNewAceAdded && aceCur.AceType == 0)
+                if (!isNewAceAdded && aceCur.AceType == (byte) AceType.ACCESS_ALLOWED_ACE_TYPE)
                 {
                     Marshal.StructureToPtr(newAce, newAcePtr, true);
 

@@ -368,8 +368,8 @@ namespace Galdevia.MCM.Shared
             long recordsCount = 0;
             if (exchangeData != null)
             {
-                exchangeData.setValue(3, recordsCount.ToString());
-                exchangeData.setValue(4, "FALSE");
+                exchangeData.setValue(ExchangeData.adSyncCount, recordsCount.ToString());
+                exchangeData.setValue(ExchangeData.adSyncComplete, "FALSE");
                 exchangeData.Store();
             }
             FileStream writeFS = null;
@@ -550,8 +550,8 @@ namespace Galdevia.MCM.Shared
                                 // not written for every user.
                                 if (recordsCount % 10 == 0 && exchangeData != null)
                                 {
-                                    exchangeData.setValue(3, recordsCount.ToString());
-                                    exchangeData.setValue(4, "FALSE");
+                                    exchangeData.setValue(ExchangeData.adSyncCount, recordsCount.ToString());
+                                    exchangeData.setValue(ExchangeData.adSyncComplete, "FALSE");
                                     exchangeData.Store();
                                 }
                                 // Every field ends with "\0" and the record ends with "\n". A
@@ -617,8 +617,8 @@ namespace Galdevia.MCM.Shared
                 loadIndices();
                 if (exchangeData != null)
                 {
-                    exchangeData.setValue(3, recordsCount.ToString());
-                    exchangeData.setValue(4, "TRUE");
+                    exchangeData.setValue(ExchangeData.adSyncCount, recordsCount.ToString());
+                    exchangeData.setValue(ExchangeData.adSyncComplete, "TRUE");
                     exchangeData.Store();
                 }
                 MCMSyslog.Write(2, "AD Cache: renew finished");
@@ -635,8 +635,8 @@ namespace Galdevia.MCM.Shared
                 if (exchangeData != null)
                 {
                     // "err" with completion TRUE tells readers that the renew ended but failed.
-                    exchangeData.setValue(3, "err");
-                    exchangeData.setValue(4, "TRUE");
+                    exchangeData.setValue(ExchangeData.adSyncCount, "err");
+                    exchangeData.setValue(ExchangeData.adSyncComplete, "TRUE");
                     exchangeData.Store();
                 }
                 MCMSyslog.Write(2, "AD Cache: Unable to renew. \nException: " + e.Message);
