@@ -1534,7 +1534,7 @@ namespace Galdevia.MCM.Console
             {
                 try
                 {
-                    exchangeData = new ExchangeData(true, (Syslog)null);
+                    exchangeData = new ExchangeData(true, null);
                 }
                 catch (Exception)
                 {
@@ -2166,7 +2166,7 @@ namespace Galdevia.MCM.Console
                 {
                     try
                     {
-                        exchangeData = new ExchangeData(true, (Syslog)null);
+                        exchangeData = new ExchangeData(true, null);
                     }
                     catch (Exception)
                     {
@@ -2205,9 +2205,7 @@ namespace Galdevia.MCM.Console
                 string mcmVersion = mcm_assy.FullName.Substring(index4 + 8, index5 - 8);
                 string packageLocation = "\\\\fileserver.example\\MCM_Engineering\\releases\\";
 
-                string mcmVersion2 = mcmVersion;
-
-                string[] mcmVersionChunks = mcmVersion2.Split('.');
+                string[] mcmVersionChunks = mcmVersion.Split('.');
                 if (mcmVersionChunks.Length == 4)
                 {
                     string mcmversionMajor = mcmVersionChunks[0];

@@ -87,8 +87,7 @@ namespace Galdevia.MCM.Service
             if (callId != null)
             {
                 redirectTable.Remove(callId);
-                string syslogMessage = "removeRedirectEntry: removed redirect entries for Call ID: " + callId;
-                MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, syslogMessage);
+                MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "removeRedirectEntry: removed redirect entries for Call ID: " + callId);
             }
         }
 
@@ -224,8 +223,7 @@ namespace Galdevia.MCM.Service
                     if ((callId != null) && callIdTable.ContainsKey(callId))
                     {
                         // Parse the imdb entry to replace the ToHeader Content
-                        char[] delim = { FIELD_SEPARATOR };
-                        string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+                        string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
 
                         if (ImdbEntry.Length >= 2)
                         {
@@ -296,8 +294,7 @@ namespace Galdevia.MCM.Service
                 {
 
                     // Parse the imdb entry.
-                    char[] delim = { FIELD_SEPARATOR };
-                    string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+                    string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
                     // Every Add method writes seven fields, so indexes 4 and 5 exist.
                     ImdbEntry[4] = sessionMediationPointer;
                     ImdbEntry[5] = sessionMediationCounter;
@@ -313,21 +310,16 @@ namespace Galdevia.MCM.Service
 
         public string GetE164ClidHeaderContent(Request request)
         {
-            string e164ClidHeaderContent = null;
-
             // Get the Call Id
 
             string callId = adMapper.GetCallId(request);
 
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
-                char[] delim = { FIELD_SEPARATOR };
-                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
                 // Field 3 holds the E164 CLID only for incoming entries. For outgoing entries it
                 // holds the Request-URI, which is also the field GetOriginalRequestURI reads.
-                e164ClidHeaderContent = ImdbEntry[3];
-
-                return e164ClidHeaderContent;
+                return ImdbEntry[3];
             }
 
             return null;
@@ -338,19 +330,14 @@ namespace Galdevia.MCM.Service
 
         public string GetSessionMediationPointer(Request request)
         {
-            string sessionMediationPointer = null;
-
             // Get the Call Id
 
             string callId = adMapper.GetCallId(request);
 
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
-                char[] delim = { FIELD_SEPARATOR };
-                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-                sessionMediationPointer = ImdbEntry[4];
-
-                return sessionMediationPointer;
+                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
+                return ImdbEntry[4];
             }
 
             return null;
@@ -361,19 +348,14 @@ namespace Galdevia.MCM.Service
 
         public string GetSessionMediationCounter(Request request)
         {
-            string sessionMediationCounter = null;
-
             // Get the Call Id
 
             string callId = adMapper.GetCallId(request);
 
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
-                char[] delim = { FIELD_SEPARATOR };
-                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-                sessionMediationCounter = ImdbEntry[5];
-
-                return sessionMediationCounter;
+                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
+                return ImdbEntry[5];
             }
 
             return null;
@@ -428,19 +410,14 @@ namespace Galdevia.MCM.Service
 		// Return INCOMING or OUTGOING For Given SIPMessage
 		public string GetCallType(Message message)
 		{
-			string callType = null;
-
 			// Get the Call Id
 
 			string callId = adMapper.GetCallId(message);
 
 			if ((callId != null) && callIdTable.ContainsKey(callId))
 			{
-				char[] delim = { FIELD_SEPARATOR };
-				string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-				callType = ImdbEntry[0];
-
-				return callType;
+				string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
+				return ImdbEntry[0];
 			}
 
 			return null;
@@ -450,8 +427,6 @@ namespace Galdevia.MCM.Service
 		// Return Original Contract RequestURI For Given SIPMessage
 		public string GetOriginalRequestURI(Message message)
 		{
-			string RequestURI = null;
-
 			// Get the Call Id
 
 			string callId = adMapper.GetCallId(message);
@@ -460,11 +435,8 @@ namespace Galdevia.MCM.Service
 			{
 				// Retrieve RequestURI from Table Entry
 
-				char[] delim = { FIELD_SEPARATOR };
-				string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-				RequestURI = ImdbEntry[3];
-
-                return RequestURI;
+				string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
+				return ImdbEntry[3];
 			}
 
 			return null;
@@ -475,8 +447,6 @@ namespace Galdevia.MCM.Service
         // Return Incoming TO Header for SIP Reqeust Message
         public string GetToHeaderContent(Request request)
         {
-            string toHeaderContent = null;
-
             // Get the Call Id
 
             string callId = adMapper.GetCallId(request);
@@ -484,11 +454,8 @@ namespace Galdevia.MCM.Service
             if ((callId != null) && callIdTable.ContainsKey(callId))
             {
                 // To Header is saved Only For Incoming Sessions
-                char[] delim = { FIELD_SEPARATOR };
-                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
-                toHeaderContent = ImdbEntry[1];
-
-                return toHeaderContent;
+                string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
+                return ImdbEntry[1];
             }
 
             return null;
@@ -511,8 +478,7 @@ namespace Galdevia.MCM.Service
 
                 if ((callId != null) && callIdTable.ContainsKey(callId))
                 {
-                    char[] delim = { FIELD_SEPARATOR };
-                    string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+                    string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
 
                     if (ImdbEntry.Length >= 7)
                         return ImdbEntry[6];
@@ -545,8 +511,7 @@ namespace Galdevia.MCM.Service
                 {
                     if ((callId != null) && callIdTable.ContainsKey(callId))
                     {
-                        char[] delim = { FIELD_SEPARATOR };
-                        string[] ImdbEntry = ((string)(callIdTable[callId])).Split(delim);
+                        string[] ImdbEntry = ((string)(callIdTable[callId])).Split(FIELD_SEPARATOR);
                     
                         // Field 6 is the last of the seven. An entry with fewer fields is left alone
                         // and logged as not set.
@@ -624,8 +589,7 @@ namespace Galdevia.MCM.Service
                         foreach (string key in callIdTable.Keys)
                         {
                             // Session Creation Day of the Entry
-                            char[] delim = { FIELD_SEPARATOR };
-                            string[] entry = ((string)(callIdTable[key])).Split(delim);
+                            string[] entry = ((string)(callIdTable[key])).Split(FIELD_SEPARATOR);
 
                             // An entry is stale once at least two calendar days have passed since its
                             // creation day. Created on day 100, it survives the audit on day 101 and

@@ -260,8 +260,8 @@ namespace Galdevia.MCM.Service
 		{
 			if (MCM.exchangeData != null)
 			{
-				MCM.exchangeData.setValue(ExchangeData.primaryNrsStatus, this.primaryNrsStatus.ToString());
-				MCM.exchangeData.setValue(ExchangeData.secondaryNrsStatus, this.secondaryNrsStatus.ToString());
+				MCM.exchangeData.setValue(ExchangeData.primaryNrsStatus, this.primaryNrsStatus);
+				MCM.exchangeData.setValue(ExchangeData.secondaryNrsStatus, this.secondaryNrsStatus);
 				MCM.exchangeData.Store();
 			}
 		}

@@ -281,7 +281,7 @@ namespace Galdevia.MCM.Shared
                 indexValue = indexValue.ToLower();
                 foreach (ADCacheIndex index in _ADCacheIndices)
                 {
-                    if ((string)index.Field == indexName)
+                    if (index.Field == indexName)
                     {
                         // Hashtable returns null for a missing key instead of throwing.
                         object offset = index.index[indexValue];
@@ -331,7 +331,7 @@ namespace Galdevia.MCM.Shared
                 indexValue = indexValue.ToLower();
                 foreach (ADCacheIndex index in _ADCacheIndices)
                 {
-                    if ((string)index.Field == indexName)
+                    if (index.Field == indexName)
                     {
                         object offset = index.index[indexValue];
                         if (offset == null)

@@ -568,7 +568,7 @@ namespace Galdevia.MCM.Shared
                 sw.WriteLine("enableMediation=" + enableMediationServer.ToString());
                 sw.WriteLine("enableMedHealthChecking=" + enableMediationServerHealthChecking.ToString());
                 sw.WriteLine("regTransport=" + regTransport.ToString());
-                sw.WriteLine("regPort=" + regPort.ToString());
+                sw.WriteLine("regPort=" + regPort);
                 sw.WriteLine("phoneContext=" + phoneContext);
                 sw.WriteLine("calledPhonePrefixDelete=" + calledPhonePrefixDelete);
                 sw.WriteLine("calledPhonePrefixInsert=" + calledPhonePrefixInsert);
