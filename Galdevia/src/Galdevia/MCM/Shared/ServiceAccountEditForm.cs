@@ -251,8 +251,6 @@ namespace Galdevia.MCM.Shared
 		{
 			string		nbDomainName	="";
 			string		fqDomainName	="";
-			// Going by the lookups below, nbUserName holds the userPrincipalName prefix and
-			// prUserName holds the sAMAccountName.
 			string		nbUserName	="";
 			string		prUserName	="";
 			if(	AccountNameBox.Text == "" ||
@@ -285,11 +283,11 @@ namespace Galdevia.MCM.Shared
 				int indexOfA = AccountNameBox.Text.IndexOf('@');
 				if( indexOfA == -1 )
 				{
-					prUserName = AccountNameBox.Text;
+					nbUserName = AccountNameBox.Text;
 				}
 				else
 				{
-					nbUserName = AccountNameBox.Text.Substring(0,indexOfA);
+					prUserName = AccountNameBox.Text.Substring(0,indexOfA);
 					fqDomainName = AccountNameBox.Text.Substring(indexOfA + 1);
 				}
 			}
@@ -299,12 +297,12 @@ namespace Galdevia.MCM.Shared
 				if( indexOfDot == -1 )
 				{
 					nbDomainName = AccountNameBox.Text.Substring(0,indexOfSlash);
-					prUserName = AccountNameBox.Text.Substring(indexOfSlash + 1);
+					nbUserName = AccountNameBox.Text.Substring(indexOfSlash + 1);
 				}
 				else
 				{
 					fqDomainName = AccountNameBox.Text.Substring(0,indexOfSlash);
-					nbUserName = AccountNameBox.Text.Substring(indexOfSlash + 1);
+					prUserName = AccountNameBox.Text.Substring(indexOfSlash + 1);
 				}
 			}
 			
@@ -320,9 +318,9 @@ namespace Galdevia.MCM.Shared
 			{
 				// A bare name has no domain, so the domain is taken from the userPrincipalName of
 				// the first global catalog match.
-				if( nbDomainName == "" && fqDomainName == "" && prUserName != "" )
+				if( nbDomainName == "" && fqDomainName == "" && nbUserName != "" )
 				{
-					fqDomainName = getFQDomainNameOfUser( prUserName );
+					fqDomainName = getFQDomainNameOfUser( nbUserName );
 					if( fqDomainName == "" ) 
 					{
 						// Answering Yes leaves DialogResult at OK, so the dialog closes without
@@ -348,10 +346,10 @@ namespace Galdevia.MCM.Shared
 						return;
 					}
 				}
-				if( prUserName == "" && nbUserName != "" && fqDomainName != "" )
+				if( nbUserName == "" && prUserName != "" && fqDomainName != "" )
 				{
-					prUserName = getNBUserName( nbUserName, fqDomainName );
-					if( prUserName == "" ) 
+					nbUserName = getNBUserName( prUserName, fqDomainName );
+					if( nbUserName == "" ) 
 					{
 						if( MessageBox.Show("The user name you specified is not found.\n\n" +
 							"Do you want to ignore it?","Bad credentials",MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes )
@@ -365,7 +363,7 @@ namespace Galdevia.MCM.Shared
 				string		errDescr="";
 				// The logon prefers the sAMAccountName and the NetBIOS domain, and falls back to
 				// the principal-name parts.
-				if( tryLogOn( prUserName == ""	? nbUserName : prUserName, 
+				if( tryLogOn( nbUserName == ""	? prUserName : nbUserName, 
 							  nbDomainName == "" ? fqDomainName : nbDomainName, 
 							  PasswordBox.Text,
 							  ref errDescr) == false )
@@ -384,10 +382,10 @@ namespace Galdevia.MCM.Shared
 			{
 				// A new account uses the same text for its sAMAccountName and its principal-name
 				// prefix.
-				if( prUserName == "" )
-					prUserName = nbUserName;
-				else 
+				if( nbUserName == "" )
 					nbUserName = prUserName;
+				else 
+					prUserName = nbUserName;
 
 				// When no domain was typed, the account is created in the default naming context
 				// of the current domain. Both name forms of the domain are needed below.
@@ -422,9 +420,9 @@ namespace Galdevia.MCM.Shared
 				// An account counts as existing if any of three lookups finds it: the CN under the
 				// Users container, a user whose userPrincipalName matches, or any sAMAccountName
 				// match in the global catalog.
-				if( isValidNContext("CN=" + nbUserName + ",CN=Users," + fqDomainNameToNContext(fqDomainName)) ||
-					getNBUserName(nbUserName,fqDomainName) != "" ||
-					getFQDomainNameOfUser(prUserName) != "")
+				if( isValidNContext("CN=" + prUserName + ",CN=Users," + fqDomainNameToNContext(fqDomainName)) ||
+					getNBUserName(prUserName,fqDomainName) != "" ||
+					getFQDomainNameOfUser(nbUserName) != "")
 				{
 					MessageBox.Show("The account already exists.","Account exists",MessageBoxButtons.OK, MessageBoxIcon.Error);
 					this.DialogResult = DialogResult.None;
@@ -440,15 +438,15 @@ namespace Galdevia.MCM.Shared
 					// The new user must be committed before SetPassword is invoked, because the
 					// password can only be set on an object that already exists in the directory.
 					// The remaining attributes are written afterwards by the second CommitChanges.
-					DirectoryEntry newUser = dEntry.Children.Add("CN=" + nbUserName, "user");
+					DirectoryEntry newUser = dEntry.Children.Add("CN=" + prUserName, "user");
 					newUser.CommitChanges();
 					dentry = newUser;
 					dentry.Invoke("SetPassword", new object[] { PasswordBox.Text });
 					dentry.Properties["userAccountControl"].Value = 0x10000;
-					dentry.Properties["userPrincipalName"].Value = nbUserName + "@" + fqDomainName;
-					dentry.Properties["sAMAccountName"].Value = prUserName;
-					dentry.Properties["givenName"].Value = nbUserName;
-					dentry.Properties["displayName"].Value = nbUserName;
+					dentry.Properties["userPrincipalName"].Value = prUserName + "@" + fqDomainName;
+					dentry.Properties["sAMAccountName"].Value = nbUserName;
+					dentry.Properties["givenName"].Value = prUserName;
+					dentry.Properties["displayName"].Value = prUserName;
 					dentry.Properties["description"].Value = "Service Account used by Multimedia Convergence Manager";
 					dentry.CommitChanges();
 				}
@@ -481,12 +479,12 @@ namespace Galdevia.MCM.Shared
 			}
 			// The name is rewritten as DOMAIN\sam, so the userName property returns this form once
 			// the dialog closes.
-			AccountNameBox.Text = nbDomainName + "\\" + prUserName;
+			AccountNameBox.Text = nbDomainName + "\\" + nbUserName;
 
-			checkGroup("RTC Server Applications", prUserName, nbDomainName );
-			checkGroup("RTC Server Local Group", prUserName, nbDomainName );
+			checkGroup("RTC Server Applications", nbUserName, nbDomainName );
+			checkGroup("RTC Server Local Group", nbUserName, nbDomainName );
 
-			checkFolderPermissions(_mcmFolder, prUserName, nbDomainName, true);			
+			checkFolderPermissions(_mcmFolder, nbUserName, nbDomainName, true);			
 		}
 
 		private bool tryLogOn(string userName, string Domain, string userPassword, ref string errDescr)
@@ -579,9 +577,9 @@ namespace Galdevia.MCM.Shared
 		}
 
 		/// <summary>
-		/// Despite the parameter name, this matches sAMAccountName across the global catalog and
-		/// returns the part of the userPrincipalName after "@". Unlike the other lookups, it shows
-		/// the exception message before returning an empty string.
+		/// This matches sAMAccountName across the global catalog and returns the part of the
+		/// userPrincipalName after "@". Unlike the other lookups, it shows the exception message
+		/// before returning an empty string.
 		/// </summary>
 		private string getFQDomainNameOfUser(string nbUserName)
 		{
