@@ -22,7 +22,7 @@ namespace Galdevia.Tests
 	{
 		public ServiceTests()
 		{
-			Socket_ClientTansaction.Timeout = 500;
+			Socket_ClientTransaction.Timeout = 500;
 		}
 
 		private static Request NewRequest(string callId)
@@ -62,7 +62,7 @@ namespace Galdevia.Tests
 
 		private static void Answer(NRSPolling polling, string method, int statusCode, string callId, long cseq, params Header[] headers)
 		{
-			Socket_ClientTansaction transaction = new Socket_ClientTansaction();
+			Socket_ClientTransaction transaction = new Socket_ClientTransaction();
 			transaction.Request = new Socket_Request(method, "sip:example.test");
 			Socket_Response response = new Socket_Response();
 			response.StatusCode = statusCode;
@@ -180,11 +180,11 @@ namespace Galdevia.Tests
 
 			imdb.AddRedirectEndpoint("call-3", "sip:a@gw");
 			imdb.AddRedirectEndpoint("call-3", "sip:b@gw");
-			Assert.False(imdb.IsRedirectListEmty(NewRequest("call-3")));
+			Assert.False(imdb.IsRedirectListEmpty(NewRequest("call-3")));
 			Assert.Equal("sip:a@gw", imdb.GetNextRedirectEndPoint("call-3"));
 			Assert.Equal("sip:b@gw", imdb.GetNextRedirectEndPoint("call-3"));
 			Assert.Equal("", imdb.GetNextRedirectEndPoint("call-3"));
-			Assert.True(imdb.IsRedirectListEmty(NewRequest("call-3")));
+			Assert.True(imdb.IsRedirectListEmpty(NewRequest("call-3")));
 		}
 
 		[Fact]

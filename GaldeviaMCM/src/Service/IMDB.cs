@@ -538,7 +538,7 @@ namespace Galdevia.MCM.Service
         }
 
         // Is There No Unconsumed Redirect Contact Left? If So Drop The Redirect Entry
-        public bool IsRedirectListEmty(Message message)
+        public bool IsRedirectListEmpty(Message message)
         {
 			// A null call ID or a missing entry counts as empty. An entry with no contacts left is
 			// removed as a side effect, so this check changes the table.
@@ -556,7 +556,7 @@ namespace Galdevia.MCM.Service
         }
 
         // Audit IMDB Entries - Remove Stale Call Id and Redirect Entries
-        public void Audit(object oo)
+        public void Audit(object state)
         {
 
             // Deleted Call Count

@@ -97,7 +97,7 @@ namespace Galdevia.MCM.Service
 		/// <summary>
 		/// Actual method which processes the OPTIONS 
 		/// </summary>
-		private void ProcessHeartBeatEvent(Object oo)
+		private void ProcessHeartBeatEvent(Object state)
 		{
 			MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "MediationServersHealthChecker: ProcessHeartBeatEvent invoked");
 			// The protected constructor leaves the table null; in that case ticks only log and
@@ -108,11 +108,11 @@ namespace Galdevia.MCM.Service
 				// threads wait until every probe in this pass has been sent.
 				lock(_medServersTable.SyncRoot)
 				{
-					Socket_ClientTansaction socketClientTransaction = null;
+					Socket_ClientTransaction socketClientTransaction = null;
 					foreach(DictionaryEntry de in _medServersTable)
 					{
-						socketClientTransaction = new Socket_ClientTansaction();
-						socketClientTransaction.ResponseReceived += new Socket_ClientTansaction.ResponseReceivedEventHandler(SocketResponeReceivedHandler);
+						socketClientTransaction = new Socket_ClientTransaction();
+						socketClientTransaction.ResponseReceived += new Socket_ClientTransaction.ResponseReceivedEventHandler(SocketResponseReceivedHandler);
 						if (ConfigurationData.mediationTransport == (int)ConfigurationData.Transport.TLS)
 						{
 							socketClientTransaction.useLocalHost = true;
@@ -126,10 +126,10 @@ namespace Galdevia.MCM.Service
 			}
 		}
 
-		private void SocketResponeReceivedHandler(Object sender, Socket_ResponseReceivedEventArgs args)
+		private void SocketResponseReceivedHandler(Object sender, Socket_ResponseReceivedEventArgs args)
 		{
 			MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG,
-				"MediationServersHealthChecker: SocketResponeReceivedHandler response received for " + args.ClientTransaction.Request.destIPAddress + ", status: " + args.Response.StatusCode);
+				"MediationServersHealthChecker: SocketResponseReceivedHandler response received for " + args.ClientTransaction.Request.destIPAddress + ", status: " + args.Response.StatusCode);
 			// Any other status marks the server down. A server that never replies keeps its
 			// previous value, because the table is only written here.
 			bool ipStatus = false;

@@ -20,10 +20,10 @@ namespace Galdevia.MCM.Service
 		private long nrsTimeToLive = 30; //default 30
 		private long primaryNrsCSeq;
 		private long primaryNrsCSeqRec;
-		private Socket_ClientTansaction primaryNrsClientTransaction;
+		private Socket_ClientTransaction primaryNrsClientTransaction;
 		private long secondaryNrsCSeq;
 		private long secondaryNrsCSeqRec;
-		private Socket_ClientTansaction secondaryNrsClientTransaction;
+		private Socket_ClientTransaction secondaryNrsClientTransaction;
 
 		private static string mcmUserAgent = string.Empty;
 
@@ -936,7 +936,7 @@ namespace Galdevia.MCM.Service
 			request.AllHeaders.Add(new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.ContentLength, "0"));
 			return request;
 		}
-		public void sendPolling(object oo)
+		public void sendPolling(object state)
 		{
 			// Polling waits until the domain lookup thread has finished, because every request URI
 			// and header is built from domainName.
@@ -958,8 +958,8 @@ namespace Galdevia.MCM.Service
 						// check in pollingResponseHandler. Replies to earlier requests are
 						// filtered out there.
 						this.primaryNrsCSeq++;
-						this.primaryNrsClientTransaction = new Socket_ClientTansaction();
-						this.primaryNrsClientTransaction.ResponseReceived += new Socket_ClientTansaction.ResponseReceivedEventHandler(this.pollingResponseHandler);
+						this.primaryNrsClientTransaction = new Socket_ClientTransaction();
+						this.primaryNrsClientTransaction.ResponseReceived += new Socket_ClientTransaction.ResponseReceivedEventHandler(this.pollingResponseHandler);
 						Socket_Request request;
 
 						// REGISTER is sent only to a server already seen as reachable. Any other
@@ -1000,8 +1000,8 @@ namespace Galdevia.MCM.Service
 						)
 					{
 						this.secondaryNrsCSeq++;
-						this.secondaryNrsClientTransaction = new Socket_ClientTansaction();
-						this.secondaryNrsClientTransaction.ResponseReceived += new Socket_ClientTansaction.ResponseReceivedEventHandler(this.pollingResponseHandler);
+						this.secondaryNrsClientTransaction = new Socket_ClientTransaction();
+						this.secondaryNrsClientTransaction.ResponseReceived += new Socket_ClientTransaction.ResponseReceivedEventHandler(this.pollingResponseHandler);
 						Socket_Request request;
 
 						// The secondary is registered only when the primary is not ACTIVE, HOT

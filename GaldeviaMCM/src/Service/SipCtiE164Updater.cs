@@ -163,8 +163,8 @@ namespace Galdevia.MCM.Service
                 phone = telUri.Substring(urlSchemeIndex, telEnd - urlSchemeIndex);
 
                 // search for phone context per RFC
-                int conxtextStart = telUri.IndexOf(SharedUtils.PHN_CNTXT_STR, urlSchemeIndex);
-                if (conxtextStart == -1)
+                int contextStart = telUri.IndexOf(SharedUtils.PHN_CNTXT_STR, urlSchemeIndex);
+                if (contextStart == -1)
                 {
                     // An empty context never equals a configured context unless that is itself
                     // empty, so numbers without a context are normally left as they are.
@@ -173,7 +173,7 @@ namespace Galdevia.MCM.Service
                 else
                 {
                     // optional parameters to phone context start with ';'
-                    int contextEnd = telUri.IndexOf(';', conxtextStart + SharedUtils.PHN_CNTXT_STR.Length);
+                    int contextEnd = telUri.IndexOf(';', contextStart + SharedUtils.PHN_CNTXT_STR.Length);
                     if (contextEnd == -1)
                     {
                         contextEnd = telUri.Length;
@@ -182,7 +182,7 @@ namespace Galdevia.MCM.Service
                     // Takes the text between the context marker and the next ';' or the end, e.g.
                     // "tel:1234;phone-context=abc;x=1" style input yields "abc" if the marker text
                     // includes the '='.
-                    phoneContext = telUri.Substring(conxtextStart + SharedUtils.PHN_CNTXT_STR.Length, contextEnd - conxtextStart - SharedUtils.PHN_CNTXT_STR.Length);
+                    phoneContext = telUri.Substring(contextStart + SharedUtils.PHN_CNTXT_STR.Length, contextEnd - contextStart - SharedUtils.PHN_CNTXT_STR.Length);
                 }
             }
             catch (ArgumentException e)

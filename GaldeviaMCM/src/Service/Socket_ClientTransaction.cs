@@ -34,10 +34,10 @@ namespace Galdevia.MCM.Service
 
 	public class Socket_ResponseReceivedEventArgs : EventArgs
 	{
-		public Socket_ClientTansaction ClientTransaction;
+		public Socket_ClientTransaction ClientTransaction;
 		public Socket_Response Response;
 
-		public Socket_ResponseReceivedEventArgs(Socket_ClientTansaction clientTransaction, Socket_Response response)
+		public Socket_ResponseReceivedEventArgs(Socket_ClientTransaction clientTransaction, Socket_Response response)
 		{
 			ClientTransaction = clientTransaction;
 			Response = response;
@@ -48,7 +48,7 @@ namespace Galdevia.MCM.Service
 	/// One SIP client transaction over TCP: SendRequest returns at once and ResponseReceived is
 	/// raised on another thread with the final response, or with a 504 when none came in time.
 	/// </summary>
-	public class Socket_ClientTansaction
+	public class Socket_ClientTransaction
 	{
 		private const int DEFAULT_PORT = 5060;
 
@@ -123,7 +123,7 @@ namespace Galdevia.MCM.Service
 			}
 			catch (Exception e)
 			{
-				MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "Socket_ClientTansaction: " + host + ":" + port + ": " + e.Message);
+				MCM.MCMSyslog.Write(MCM.LogLevel.LOG_LEVEL_DEBUG, "Socket_ClientTransaction: " + host + ":" + port + ": " + e.Message);
 				response = null;
 			}
 
