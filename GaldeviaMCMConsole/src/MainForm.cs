@@ -371,7 +371,7 @@ namespace Galdevia.MCM.Console
             this.menuItemToolsUpdate.Index = 11;
             this.menuItemToolsUpdate.Text = "Check for Updates";
             this.menuItemToolsUpdate.Visible = false;
-            this.menuItemToolsUpdate.Click += new System.EventHandler(this.menuItem2_Click);
+            this.menuItemToolsUpdate.Click += new System.EventHandler(this.menuItemToolsUpdate_Click);
             // 
             // menuItemHelp
             // 
@@ -2194,15 +2194,15 @@ namespace Galdevia.MCM.Console
             }
         }
 
-        private void menuItem2_Click(object sender, EventArgs e)
+        private void menuItemToolsUpdate_Click(object sender, EventArgs e)
         {
            
             try
             {
                 System.Reflection.Assembly mcm_assy = System.Reflection.Assembly.Load("MCM");
-                int index4 = mcm_assy.FullName.IndexOf("Version=");
-                int index5 = mcm_assy.FullName.Substring(index4).IndexOf(",");
-                string mcmVersion = mcm_assy.FullName.Substring(index4 + 8, index5 - 8);
+                int versionStart = mcm_assy.FullName.IndexOf("Version=");
+                int versionPartLength = mcm_assy.FullName.Substring(versionStart).IndexOf(",");
+                string mcmVersion = mcm_assy.FullName.Substring(versionStart + 8, versionPartLength - 8);
                 string packageLocation = "\\\\fileserver.example\\MCM_Engineering\\releases\\";
 
                 string[] mcmVersionChunks = mcmVersion.Split('.');
@@ -2267,14 +2267,14 @@ namespace Galdevia.MCM.Console
 
                 if (latestVersionPackage != "")
                 {
-                    string t1 = "  A newer version is available to download    \n" +
+                    string message = "  A newer version is available to download    \n" +
                                 "      Version " + latestVersionPackage + "  \n" +
                                 "      Would you like to download ?  \n";
                     string title = "Check For Updates";
                     System.Windows.Forms.MessageBoxButtons buttons = MessageBoxButtons.YesNo;
                     System.Windows.Forms.DialogResult result;
 
-                    result = System.Windows.Forms.MessageBox.Show(this, t1, title, buttons, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
+                    result = System.Windows.Forms.MessageBox.Show(this, message, title, buttons, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
                     if (result == System.Windows.Forms.DialogResult.Yes)
                     {
                         // The relative "Download" folder resolves against the current working
