@@ -11,12 +11,12 @@ namespace Microsoft.Rtc.Sip
     {
         public enum StandardHeaderType
         {
-            FromHeader, ToHeader, From, To, CallId, CSeq, MaxForwards, Supported, ContentLength, UserAgent, Contact, Expires
+            From, To, CallId, CSeq, MaxForwards, Supported, ContentLength, UserAgent, Contact, Expires
         }
 
         static readonly string[] WireNames =
         {
-            "From", "To", "From", "To", "Call-ID", "CSeq", "Max-Forwards", "Supported", "Content-Length", "User-Agent", "Contact", "Expires"
+            "From", "To", "Call-ID", "CSeq", "Max-Forwards", "Supported", "Content-Length", "User-Agent", "Contact", "Expires"
         };
 
         public Header(StandardHeaderType type, string value) : this(WireNames[(int)type], value)

@@ -182,8 +182,8 @@ namespace Galdevia.MCM.Service
 			
 			// A fresh GUID tag and Call-ID on every probe make each OPTIONS its own transaction,
 			// so the fixed CSeq of 1 does not repeat within one call.
-			oSocket_Request.AllHeaders.Add( new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.FromHeader, new StringBuilder().Append("<sip:").Append(MedServersHealthChecker.DEFAULT_FROM).Append(">;tag=").Append(Guid.NewGuid().ToString()).ToString()));
-			oSocket_Request.AllHeaders.Add( new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.ToHeader, new StringBuilder().Append("<sip:").Append(ipAdd).Append(">").ToString()));
+			oSocket_Request.AllHeaders.Add( new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.From, new StringBuilder().Append("<sip:").Append(MedServersHealthChecker.DEFAULT_FROM).Append(">;tag=").Append(Guid.NewGuid().ToString()).ToString()));
+			oSocket_Request.AllHeaders.Add( new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.To, new StringBuilder().Append("<sip:").Append(ipAdd).Append(">").ToString()));
 			oSocket_Request.AllHeaders.Add( new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.CallId, new StringBuilder().Append(Guid.NewGuid().ToString()).Append(MedServersHealthChecker.DEFAULT_DOMAIN).ToString()));
 			oSocket_Request.AllHeaders.Add( new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.CSeq, MedServersHealthChecker.DEFAULT_CSEQ));
 			oSocket_Request.AllHeaders.Add( new Microsoft.Rtc.Sip.Header(Microsoft.Rtc.Sip.Header.StandardHeaderType.MaxForwards, MedServersHealthChecker.DEFAULT_MAX_FORWARDS));
